@@ -1,0 +1,7 @@
+#!/usr/bin/env bash
+# Builds the library, the stand-ins and the tests, and fills the web site's bin/.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build tests/Tests.csproj -c Release -nologo -v q
+mkdir -p 002_CIP/src/bin
+cp 001_SYDALIXCIP/bin/Release/net48/*.dll 002_CIP/src/bin/
