@@ -693,9 +693,9 @@ namespace SYDALIX.CIP
                 cipInformationTables.PrimaryKey = new DataColumn[] { cipInformationTables.Columns[ "TableID" ] };
                 cipInformationTables.Load( cipConfiguration.Tables[ "CIPInformationTables" ].CreateDataReader(), LoadOption.Upsert );
 
-                tablesAdapter.InsertCommand = tablesBuilder.GetInsertCommand( true );
-                tablesAdapter.UpdateCommand = tablesBuilder.GetUpdateCommand( true );
-                tablesAdapter.DeleteCommand = tablesBuilder.GetDeleteCommand( true );
+                tablesAdapter.InsertCommand = tablesBuilder.GetInsertCommand( false );
+                tablesAdapter.UpdateCommand = tablesBuilder.GetUpdateCommand( false );
+                tablesAdapter.DeleteCommand = tablesBuilder.GetDeleteCommand( false );
 
                 tablesAdapter.Update( cipInformationTables );
 
@@ -709,9 +709,9 @@ namespace SYDALIX.CIP
                 cipInformationFields.PrimaryKey = new DataColumn[] { cipInformationFields.Columns[ "TableID" ], cipInformationFields.Columns[ "ColumnID" ] };
                 cipInformationFields.Load( cipConfiguration.Tables[ "CIPInformationFields" ].CreateDataReader(), LoadOption.Upsert );
 
-                fieldsAdapter.InsertCommand = fieldsBuilder.GetInsertCommand( true );
-                fieldsAdapter.UpdateCommand = fieldsBuilder.GetUpdateCommand( true );
-                fieldsAdapter.DeleteCommand = fieldsBuilder.GetDeleteCommand( true );
+                fieldsAdapter.InsertCommand = fieldsBuilder.GetInsertCommand( false );
+                fieldsAdapter.UpdateCommand = fieldsBuilder.GetUpdateCommand( false );
+                fieldsAdapter.DeleteCommand = fieldsBuilder.GetDeleteCommand( false );
 
                 fieldsAdapter.Update( cipInformationFields );
             }
@@ -2646,7 +2646,7 @@ namespace SYDALIX.CIP
                 + Global.Configuration.PartTypeField + "];";
 
             cmd = new OdbcCommand( query );
-            cmd.Parameters.AddWithValue( "Part Type", pathValue.Replace( "[", "[[]" ).Replace( "%", "[%]" ).Replace( "_", "[_]" ) + "%" );
+            cmd.Parameters.AddWithValue( "Part Type", pathValue.Replace( "\\", "\\\\" ).Replace( "[", "[[]" ).Replace( "%", "[%]" ).Replace( "_", "[_]" ) + "%" );
 
             try
             {

@@ -38,6 +38,8 @@ namespace SYDALIX.CIP
         List<string> GetSubPartType(string table, string pathValue);
         DataTable GetComponentPartsLikePartType(string table, string pathValue);
 
+        DataTable GetComponentPart(string partNumber, string category);
+        DataTable GetComponentPartHistory(string componentPN);
         DataTable GetComponentMfrAssociationHistory(string componentPN);
 
         bool DBObjectExists(string name, string type);
