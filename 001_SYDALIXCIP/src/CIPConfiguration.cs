@@ -106,6 +106,7 @@ namespace SYDALIX.CIP {
                         parsedInt = CIPConfiguration.DEFAULT_PN_WIDTH;
                     }
                     _uniqueInstance.PartNumberWidth = parsedInt;
+                    _uniqueInstance.ImportExportSeparator = databaseAdapter.GetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, CIPConfiguration.DEFAULT_IMPORT_EXPORT_SEPARATOR);
                     if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_ENABLED_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_PART_STATUS_ENABLED.ToString()), out parsedBool)) {
                         parsedBool = CIPConfiguration.DEFAULT_MANUFACTURER_PART_STATUS_ENABLED;
                     }
