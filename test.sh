@@ -9,7 +9,7 @@ if ! mariadb-admin -S .db/mysqld.sock ping >/dev/null 2>&1; then
     bash db/start.sh
     stop+=(db/stop.sh)
 fi
-if ! curl -sf -o /dev/null "http://127.0.0.1:${SITE_PORT:-8080}/Login.aspx"; then
+if ! curl -s -o /dev/null "http://127.0.0.1:${SITE_PORT:-8080}/"; then
     bash site.sh start
     stop=(site.sh "${stop[@]}")
 fi

@@ -1180,7 +1180,7 @@ namespace SYDALIX.CIP
             {
                 foreach ( ComponentTable table in Global.Configuration.ComponentTables )
                 {
-                    if ( searchQuery.Table.Equals( table.id ) )
+                    if ( searchQuery.Table.Equals( table.name ) )
                     {
                         tables.Add( table );
                     }

@@ -14,7 +14,7 @@ namespace SYDALIX.CIP
         /// <summary>
         /// The rows as CSV, with a header line of column names when header is set. A value holding
         /// the separator, a quote or a line break is quoted. With excel set each value is written as
-        /// a formula of its text (="0603"), so a spreadsheet keeps it as text.
+        /// a formula of its text (="0603", a quote in it doubled), so a spreadsheet keeps it as text.
         /// </summary>
         public static string CreateCSV(DataView view, string separator, bool header, bool excel)
         {
@@ -35,7 +35,7 @@ namespace SYDALIX.CIP
                 for (int i = 0; i < columns.Count; i++)
                 {
                     string value = row[i].ToString();
-                    csv.Append(i == 0 ? "" : separator).Append(Quote(excel ? "=\"" + value + "\"" : value, separator));
+                    csv.Append(i == 0 ? "" : separator).Append(Quote(excel ? "=\"" + value.Replace("\"", "\"\"") + "\"" : value, separator));
                 }
                 csv.Append("\r\n");
             }

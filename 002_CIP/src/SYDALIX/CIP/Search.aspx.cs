@@ -1152,22 +1152,22 @@ namespace SYDALIX.CIP
                             {
                                 case "C":
                                     {
-                                        fieldType = SearchFieldType.Comp;
+                                        fieldType = SearchFieldType.Component;
                                         break;
                                     }
                                 case "CM":
                                     {
-                                        fieldType = SearchFieldType.Comp_Mfr;
+                                        fieldType = SearchFieldType.ComponentManufacturer;
                                         break;
                                     }
                                 case "M":
                                     {
-                                        fieldType = SearchFieldType.Mfr;
+                                        fieldType = SearchFieldType.Manufacturer;
                                         break;
                                     }
                                 default:
                                     {
-                                        fieldType = SearchFieldType.Comp;
+                                        fieldType = SearchFieldType.Component;
                                         break;
                                     }
 
@@ -1214,22 +1214,22 @@ namespace SYDALIX.CIP
                                 {
                                     case "C":
                                         {
-                                            fieldType = SearchFieldType.Comp;
+                                            fieldType = SearchFieldType.Component;
                                             break;
                                         }
                                     case "CM":
                                         {
-                                            fieldType = SearchFieldType.Comp_Mfr;
+                                            fieldType = SearchFieldType.ComponentManufacturer;
                                             break;
                                         }
                                     case "M":
                                         {
-                                            fieldType = SearchFieldType.Mfr;
+                                            fieldType = SearchFieldType.Manufacturer;
                                             break;
                                         }
                                     default:
                                         {
-                                            fieldType = SearchFieldType.Comp;
+                                            fieldType = SearchFieldType.Component;
                                             break;
                                         }
 
