@@ -70,13 +70,13 @@ INSERT INTO [CAPS] ([PART_NUMBER], [Part Type], [Description], [Value], [Symbol]
 
 INSERT INTO [ManufacturerParts] ([Manufacturer], [Manufacturer PN], [Description], [Status], [Distributor PN]) VALUES
     ('Yageo', 'RC0603FR-0710KL', 'RES SMD 10K OHM 1% 1/10W 0603', 'Active', 'FE-1001'),
-    ('Vishay', 'CRCW060310K0FKEA', 'RES SMD 10K OHM 1% 1/10W 0603', 'Active', 'FE-1002'),
-    ('Yageo', 'RC0603FR-074K7L', 'RES SMD 4.7K OHM 1% 1/10W 0603', 'Active', 'FE-1003'),
-    ('Yageo', 'RC0805JR-07100RL', 'RES SMD 100 OHM 5% 1/8W 0805', 'NRND', NULL),
+    ('Vishay', 'CRCW060310K0FKEA', 'RES SMD 10K OHM 1% 1/10W 0603', 'Active', NULL),
+    ('Yageo', 'RC0603FR-074K7L', 'RES SMD 4.7K OHM 1% 1/10W 0603', 'Active', NULL),
+    ('Yageo', 'RC0805JR-07100RL', 'RES SMD 100 OHM 5% 1/8W 0805', 'NRND', 'FE-1002'),
     ('KOA Speer', 'CF1/4CT52R221J', 'RES 220 OHM 5% 1/4W AXIAL', 'Obsolete', NULL),
-    ('Murata', 'GRM188R71H104KA93D', 'CAP CER 0.1UF 50V X7R 0603', 'Active', 'FE-1004'),
+    ('Murata', 'GRM188R71H104KA93D', 'CAP CER 0.1UF 50V X7R 0603', 'Active', NULL),
     ('Samsung', 'CL10A105KO8NNNC', 'CAP CER 1UF 16V X5R 0603', 'Active', NULL),
-    ('Panasonic', 'EEU-FR1C101', 'CAP ALUM 100UF 20% 16V RADIAL', 'Active', 'FE-1005');
+    ('Panasonic', 'EEU-FR1C101', 'CAP ALUM 100UF 20% 16V RADIAL', 'Active', 'FE-1011');
 
 -- PN00000001 has two manufacturers (Order 0 and 1); the others one each.
 INSERT INTO [ComponentManufacturerParts] ([PartGUID], [ManufacturerGUID], [Order], [Notes])

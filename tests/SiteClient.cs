@@ -4,14 +4,14 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Web;
 
 namespace Tests
 {
     /// <summary>
     /// A browser for the page tests: keeps the cookies, and posts a page back with every field the
     /// page's form holds (hidden fields, text boxes, checked boxes, selected options), as a browser
-    /// would, plus the fields a test sets.
+    /// would, plus the fields a test sets. It uses no System.Web type: under Mono those switch the
+    /// test process's configuration to a web host's, which it doesn't have.
     /// </summary>
     public class SiteClient
     {
@@ -28,7 +28,7 @@ namespace Tests
         /// </summary>
         public string Text
         {
-            get { return Regex.Replace(HttpUtility.HtmlDecode(Regex.Replace(Html, "<[^>]*>", " ")), @"\s+", " "); }
+            get { return Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(Html, "<[^>]*>", " ")), @"\s+", " "); }
         }
 
         public static SiteClient SignIn(string user, string password)
@@ -66,7 +66,7 @@ namespace Tests
             StringBuilder body = new StringBuilder();
             foreach (KeyValuePair<string, string> field in form)
             {
-                body.Append(body.Length == 0 ? "" : "&").Append(HttpUtility.UrlEncode(field.Key)).Append("=").Append(HttpUtility.UrlEncode(field.Value));
+                body.Append(body.Length == 0 ? "" : "&").Append(WebUtility.UrlEncode(field.Key)).Append("=").Append(WebUtility.UrlEncode(field.Value));
             }
             return Send(new Uri(Url, FormAction()), "application/x-www-form-urlencoded", Encoding.UTF8.GetBytes(body.ToString()));
         }
@@ -115,7 +115,7 @@ namespace Tests
             }
             foreach (Match area in Regex.Matches(Html, @"<textarea\b([^>]*)>(.*?)</textarea>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
             {
-                form[Attribute(area.Groups[1].Value, "name")] = HttpUtility.HtmlDecode(area.Groups[2].Value);
+                form[Attribute(area.Groups[1].Value, "name")] = WebUtility.HtmlDecode(area.Groups[2].Value);
             }
             foreach (Match select in Regex.Matches(Html, @"<select\b([^>]*)>(.*?)</select>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
             {
@@ -153,7 +153,7 @@ namespace Tests
             Match select = Regex.Match(Html, @"<select\b[^>]*name=""" + Regex.Escape(selectName) + @"""[^>]*>(.*?)</select>", RegexOptions.Singleline);
             foreach (Match option in Regex.Matches(select.Groups[1].Value, @"<option\b([^>]*)>(.*?)</option>", RegexOptions.Singleline))
             {
-                options.Add(new KeyValuePair<string, string>(Attribute(option.Groups[1].Value, "value"), HttpUtility.HtmlDecode(option.Groups[2].Value)));
+                options.Add(new KeyValuePair<string, string>(Attribute(option.Groups[1].Value, "value"), WebUtility.HtmlDecode(option.Groups[2].Value)));
             }
             return options;
         }
@@ -161,13 +161,13 @@ namespace Tests
         private string FormAction()
         {
             Match form = Regex.Match(Html, @"<form\b[^>]*>", RegexOptions.IgnoreCase);
-            return HttpUtility.HtmlDecode(Attribute(form.Value, "action") ?? Url.PathAndQuery);
+            return WebUtility.HtmlDecode(Attribute(form.Value, "action") ?? Url.PathAndQuery);
         }
 
         private static string Attribute(string tag, string name)
         {
             Match match = Regex.Match(tag, @"\s" + name + @"=""([^""]*)""", RegexOptions.IgnoreCase);
-            return match.Success ? HttpUtility.HtmlDecode(match.Groups[1].Value) : null;
+            return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
         }
 
         private string Send(Uri url, string contentType, byte[] body)

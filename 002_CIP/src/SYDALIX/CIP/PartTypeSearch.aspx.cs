@@ -300,9 +300,9 @@ namespace SYDALIX.CIP
                 string partNumber = e.Item.Cells[0].Text;
                 for (int i = 0; i < Global.Configuration.ComponentTables.Count; i++)
                 {
-                    // Finds the configured table whose name matches the first path segment. If
-                    // none matches, id stays empty and no redirect happens.
-                    if (Global.Configuration.ComponentTables[i].name.Equals(masterPath))
+                    // Finds the configured table whose id (the root node's value) matches the first
+                    // path segment. If none matches, id stays empty and no redirect happens.
+                    if (Global.Configuration.ComponentTables[i].id.Equals(masterPath))
                     {
 
                         id = Global.Configuration.ComponentTables[i].id;
