@@ -1,5 +1,6 @@
 // Stands in for LumenWorks' CsvReader: a forward-only IDataReader over delimited text whose fields
-// are all strings. The parsing is done by CsvHelper's CsvParser (RFC 4180 quoting).
+// are all strings. The parsing is done by CsvHelper's CsvParser (RFC 4180 quoting); spaces around
+// a field are trimmed, as LumenWorks does by default for unquoted values.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -30,6 +31,7 @@ namespace LumenWorks.Framework.IO.Csv
             CsvConfiguration configuration = new CsvConfiguration(CultureInfo.InvariantCulture);
             configuration.Delimiter = delimiter.ToString();
             configuration.Mode = CsvMode.RFC4180;
+            configuration.TrimOptions = TrimOptions.Trim;
             configuration.BadDataFound = OnBadData;
 
             this.parser = new CsvParser(reader, configuration, true);
@@ -109,6 +111,11 @@ namespace LumenWorks.Framework.IO.Csv
 
         private void OnBadData(BadDataFoundArgs args)
         {
+            // As in LumenWorks, a quote is special only at the start of a field, so 10" cable is kept as it is.
+            if (!args.Field.TrimStart().StartsWith("\""))
+            {
+                return;
+            }
             throw new MalformedCsvException(string.Format("Field {0} of the record ending at line {1} is badly quoted.", field + 1, parser.RawRow));
         }
 

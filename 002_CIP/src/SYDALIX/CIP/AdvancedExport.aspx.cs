@@ -464,7 +464,7 @@ namespace SYDALIX.CIP
             primaryKeyField = partNumberFieldDDL.SelectedValue;
             bom = GetBaseData(bomFile);
 
-            dataFields.Add(new SearchField(Global.Configuration.ComponentPartNumberField, SearchFieldType.COMPONENT));
+            dataFields.Add(new SearchField(Global.Configuration.ComponentPartNumberField, SearchFieldType.Component));
 
             for (int i = 0; i < additionalFieldList.Length; i++)
             {
@@ -483,16 +483,16 @@ namespace SYDALIX.CIP
                         switch (idName[0])
                         {
                             case "C":
-                                searchFieldType = SearchFieldType.COMPONENT;
+                                searchFieldType = SearchFieldType.Component;
                                 break;
                             case "CM":
-                                searchFieldType = SearchFieldType.COMPONENT_MFR;
+                                searchFieldType = SearchFieldType.ComponentManufacturer;
                                 break;
                             case "M":
-                                searchFieldType = SearchFieldType.MFR;
+                                searchFieldType = SearchFieldType.Manufacturer;
                                 break;
                             default:
-                                searchFieldType = SearchFieldType.COMPONENT;
+                                searchFieldType = SearchFieldType.Component;
                                 break;
                         }
 
