@@ -29,6 +29,7 @@ namespace SYDALIX.CIP
         DataTable AdvancedSearch(SearchQuery searchQuery, string order);
         DataTable AdvancedExport(ref DataTable baseTable, string partNumberField, List<SearchField> fields);
 
+        DataTable GetAllBuildRules();
         void CreateBuildRule(string componentCategory, string field, string rule, string blockDelimiter);
         void DeleteBuildRule(int ruleID);
         void UpdateBuildRule(int ruleID, string table, string field, string rule, string blockDelimiter);
