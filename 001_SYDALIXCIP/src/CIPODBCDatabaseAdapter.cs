@@ -2538,7 +2538,7 @@ namespace SYDALIX.CIP
 
             string regEx = string.Format( @"^({0})(\d{{{1}}})$", Regex.Escape( Global.Configuration.PartNumberPrefix ), Global.Configuration.PartNumberWidth );
 
-            Match value = Regex.Match( partPrefix, regEx );
+            Match value = Regex.Match( partPrefix, regEx, RegexOptions.IgnoreCase );
 
             string prefix = value.Groups[ 1 ].Value;
 
