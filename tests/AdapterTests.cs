@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data;
-using System.Data.Odbc;
 using System.Linq;
 using SYDALIX.CIP;
 using Xunit;
@@ -37,35 +35,17 @@ namespace Tests
             {
                 foreach (string table in new[] { "Resistors", "CAPS" })
                 {
-                    Sql("DELETE FROM [ComponentManufacturerParts] WHERE [PartGUID] IN (SELECT [RowID] FROM [" + table + "] WHERE [PART_NUMBER] = ?)", pn);
-                    Sql("DELETE FROM [" + table + "] WHERE [PART_NUMBER] = ?", pn);
+                    Db.Sql("DELETE FROM [ComponentManufacturerParts] WHERE [PartGUID] IN (SELECT [RowID] FROM [" + table + "] WHERE [PART_NUMBER] = ?)", pn);
+                    Db.Sql("DELETE FROM [" + table + "] WHERE [PART_NUMBER] = ?", pn);
                 }
-                Sql("DELETE FROM [TMPPRTS] WHERE [TMPPRTNO] = ?", pn);
+                Db.Sql("DELETE FROM [TMPPRTS] WHERE [TMPPRTNO] = ?", pn);
             }
-            Sql("DELETE FROM [ManufacturerParts] WHERE [Manufacturer] = ?", mfr);
+            Db.Sql("DELETE FROM [ManufacturerParts] WHERE [Manufacturer] = ?", mfr);
             CIPConfiguration.Unload();
-        }
-
-        private static DataTable Sql(string sql, params object[] args)
-        {
-            using (OdbcConnection conn = new OdbcConnection(ConfigurationManager.AppSettings["ConnectionString"]))
-            {
-                conn.Open();
-                OdbcCommand cmd = new OdbcCommand(sql, conn);
-                Array.ForEach(args, arg => cmd.Parameters.AddWithValue("p", arg));
-                DataTable table = new DataTable();
-                table.Load(cmd.ExecuteReader());
-                return table;
-            }
         }
 
         private static List<string> F(params string[] fields) { return fields.ToList(); }
         private static List<object> V(params object[] values) { return values.ToList(); }
-
-        private static string[] Column(DataTable table, string column)
-        {
-            return table.Rows.Cast<DataRow>().Select(r => r[column].ToString()).ToArray();
-        }
 
         /// <summary>Creates part "AT" + id + suffix with the given field, value pairs.</summary>
         private string Part(string table, string suffix, params string[] pairs)
@@ -122,7 +102,7 @@ namespace Tests
                 restore.SaveToDatabase();
                 CIPConfiguration.Unload();
             }
-            Assert.Equal("Capacitors", Sql("SELECT [DisplayName] FROM [CIPInformationTables] WHERE [TableID] = 'CAPS'").Rows[0][0]);
+            Assert.Equal("Capacitors", Db.Sql("SELECT [DisplayName] FROM [CIPInformationTables] WHERE [TableID] = 'CAPS'").Rows[0][0]);
         }
 
         [Fact]
@@ -139,7 +119,7 @@ namespace Tests
             }
             finally
             {
-                Sql("DELETE FROM [Properties] WHERE [Property] = ?", property);
+                Db.Sql("DELETE FROM [Properties] WHERE [Property] = ?", property);
             }
         }
 
@@ -147,7 +127,7 @@ namespace Tests
         public void SavedSearchesPersonalGlobalAndUserDefault()
         {
             string user = "adapter-" + id, name = "Search " + id;
-            Sql("INSERT INTO [Users] ([UserName], [LoweredUserName], [Password]) VALUES (?, ?, '')", user, user);
+            Db.Sql("INSERT INTO [Users] ([UserName], [LoweredUserName], [Password]) VALUES (?, ?, '')", user, user);
             try
             {
                 SearchQuery query = new SearchQuery(name, "Resistors");
@@ -158,7 +138,7 @@ namespace Tests
 
                 query.SearchRows[0].SearchParameter = "4.7k";
                 db.SaveSearch(false, query);
-                Assert.Equal(1, Sql("SELECT * FROM [SavedSearches] WHERE [Name] = ?", name).Rows.Count);
+                Assert.Equal(1, Db.Sql("SELECT * FROM [SavedSearches] WHERE [Name] = ?", name).Rows.Count);
                 SavedSearch mine = db.GetSearch(name, false);
                 Assert.False(mine.IsGlobal);
                 Assert.Equal("4.7k", mine.Query.SearchRows[0].SearchParameter);
@@ -188,8 +168,8 @@ namespace Tests
             }
             finally
             {
-                Sql("DELETE FROM [SavedSearches] WHERE [Name] = ?", name);
-                Sql("DELETE FROM [Users] WHERE [UserName] = ?", user);
+                Db.Sql("DELETE FROM [SavedSearches] WHERE [Name] = ?", name);
+                Db.Sql("DELETE FROM [Users] WHERE [UserName] = ?", user);
             }
         }
 
@@ -204,7 +184,7 @@ namespace Tests
             SearchQuery query = new SearchQuery("", table);
             query.SearchRows.Add(Row(PartNumber, "Starts With", "AT" + id, rows.Length > 0 ? "And" : ""));
             query.SearchRows.AddRange(rows);
-            return string.Join(",", Column(db.AdvancedSearch(query, order), "PART_NUMBER").Select(pn => pn.Substring(10)));
+            return string.Join(",", Db.Column(db.AdvancedSearch(query, order), "PART_NUMBER").Select(pn => pn.Substring(10)));
         }
 
         [Fact]
@@ -287,7 +267,7 @@ namespace Tests
             }
             finally
             {
-                Sql("DELETE FROM [BuildRules] WHERE [Field] = ?", field);
+                Db.Sql("DELETE FROM [BuildRules] WHERE [Field] = ?", field);
             }
         }
 
@@ -334,10 +314,10 @@ namespace Tests
             DataRow row = db.GetComponentPart(pn, "CAPS").Rows[0];
             Assert.Equal(new object[] { "changed", "6V3" }, new[] { row["Description"], row["Voltage"] });
 
-            string[] symbols = Column(db.SelectUniqueSymbolsFromTable("CAPS", "Symbol", "Default " + id), "Symbol");
+            string[] symbols = Db.Column(db.SelectUniqueSymbolsFromTable("CAPS", "Symbol", "Default " + id), "Symbol");
             Assert.Contains("Sym" + id, symbols);
             Assert.Contains("Default " + id, symbols);
-            string[] footprints = Column(db.SelectUniqueFootprintsFromTable("CAPS", "Footprint", "Default " + id), "Footprint");
+            string[] footprints = Db.Column(db.SelectUniqueFootprintsFromTable("CAPS", "Footprint", "Default " + id), "Footprint");
             Assert.Contains("Fp" + id, footprints);
             Assert.Contains("Default " + id, footprints);
 
@@ -366,7 +346,7 @@ namespace Tests
             Assert.Equal("AT" + id + "009", db.GetNewPartNumber());
             // A part number written in other case still counts, and the next one keeps its prefix.
             Part("CAPS", "012");
-            Sql("UPDATE [CAPS] SET [PART_NUMBER] = LOWER([PART_NUMBER]) WHERE [PART_NUMBER] = ?", "AT" + id + "012");
+            Db.Sql("UPDATE [CAPS] SET [PART_NUMBER] = LOWER([PART_NUMBER]) WHERE [PART_NUMBER] = ?", "AT" + id + "012");
             Assert.Equal("AT" + id + "013", db.GetNewPartNumber(), ignoreCase: true);
         }
 
@@ -382,7 +362,7 @@ namespace Tests
             Assert.Equal(new List<string> { root + "Chip\\0603", root + "Chip\\0805" }, db.GetSubPartType("Resistors", root + "Chip\\"));
             Assert.Equal(4, db.GetSubPartType("Resistors", root).Count);
 
-            Assert.Equal(new[] { a }, Column(db.GetComponentPartsLikePartType("Resistors", root + "Chip\\0603"), "Part Number"));
+            Assert.Equal(new[] { a }, Db.Column(db.GetComponentPartsLikePartType("Resistors", root + "Chip\\0603"), "Part Number"));
             Assert.Empty(db.GetComponentPartsLikePartType("Resistors", root + "Chip").Rows);
         }
 
@@ -452,10 +432,10 @@ namespace Tests
         {
             string pn = Part("Resistors", "H", "Description", "v1");
             db.UpdateComponentPart(pn, "Resistors", F("Description"), V("v2"));
-            Assert.Equal(new[] { "v2", "v1" }, Column(db.GetComponentPartHistory(pn), "Description"));
+            Assert.Equal(new[] { "v2", "v1" }, Db.Column(db.GetComponentPartHistory(pn), "Description"));
 
             db.UpdateManufacturerPart(mfr, Mfr("H1", "Active"), F("Status"), V("NRND"));
-            Assert.Equal(new[] { "NRND", "Active" }, Column(db.GetManufacturerPartHistory(mfr, "H1"), "Status"));
+            Assert.Equal(new[] { "NRND", "Active" }, Db.Column(db.GetManufacturerPartHistory(mfr, "H1"), "Status"));
 
             db.AddManufacturerPartToComponentPart(pn, mfr, "H1", null, null);
             db.AddManufacturerPartToComponentPart(pn, mfr, Mfr("H2", "Active"), null, null);
@@ -475,13 +455,13 @@ namespace Tests
             {
                 db.SendDBMail("Insert", subject, "body");
                 db.SendDBMail("Update", subject, "body 2", "item");
-                DataTable mails = Sql("SELECT [mType], [mBody], [item] FROM [MailOutbox] WHERE [mSubject] = ? ORDER BY [ID]", subject);
+                DataTable mails = Db.Sql("SELECT [mType], [mBody], [item] FROM [MailOutbox] WHERE [mSubject] = ? ORDER BY [ID]", subject);
                 Assert.Equal(new object[] { "Insert", "body", DBNull.Value }, mails.Rows[0].ItemArray);
                 Assert.Equal(new object[] { "Update", "body 2", "item" }, mails.Rows[1].ItemArray);
             }
             finally
             {
-                Sql("DELETE FROM [MailOutbox] WHERE [mSubject] = ?", subject);
+                Db.Sql("DELETE FROM [MailOutbox] WHERE [mSubject] = ?", subject);
             }
             Assert.True(db.DBObjectExists("Resistors", "table"));
             Assert.True(db.DBObjectExists("cip_EmailDistributor", "storedprocedure"));

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.Data.Odbc;
 using SYDALIX.CIP;
 using Xunit;
 
@@ -28,17 +26,6 @@ namespace Tests
         private static string Unique()
         {
             return Guid.NewGuid().ToString("N").Substring(0, 6);
-        }
-
-        private static string Sql(string sql, params object[] values)
-        {
-            using (OdbcConnection connection = new OdbcConnection(ConfigurationManager.AppSettings["ConnectionString"]))
-            using (OdbcCommand command = new OdbcCommand(sql, connection))
-            {
-                Array.ForEach(values, value => command.Parameters.AddWithValue("p", value));
-                connection.Open();
-                return Convert.ToString(command.ExecuteScalar());
-            }
         }
 
         // Posts the page back with these control id/value pairs.
@@ -71,7 +58,7 @@ namespace Tests
             Assert.EndsWith("/Search.aspx", plain.Url.AbsolutePath);
 
             string name = "pnadmin" + Unique();
-            Sql("INSERT INTO [Users] ([UserName], [LoweredUserName], [Password], [Roles]) VALUES (?, ?, SHA2('pw', 256), 'UpdateIncrementalPartNumber')", name, name);
+            Db.Sql("INSERT INTO [Users] ([UserName], [LoweredUserName], [Password], [Roles]) VALUES (?, ?, SHA2('pw', 256), 'UpdateIncrementalPartNumber')", name, name);
             try
             {
                 SiteClient client = SiteClient.SignIn(name, "pw");
@@ -82,7 +69,7 @@ namespace Tests
             }
             finally
             {
-                Sql("DELETE FROM [Users] WHERE [UserName] = ?", name);
+                Db.Sql("DELETE FROM [Users] WHERE [UserName] = ?", name);
             }
         }
 
@@ -95,14 +82,14 @@ namespace Tests
                 SiteClient client = Admin();
                 PostBack(client, "chkNotification", "on");
                 // The page asks dbo.sysobjects; the procedure is gone for this one request only.
-                Sql("DROP PROCEDURE [cip_EmailDistributor]");
+                Db.Sql("DROP PROCEDURE [cip_EmailDistributor]");
                 try
                 {
                     Post(client, "txtUpdateAlias", "x@example.com", "btnUpdate", "Save");
                 }
                 finally
                 {
-                    Sql("CREATE PROCEDURE [cip_EmailDistributor](mType VARCHAR(255), mSubject VARCHAR(1000), mBody LONGTEXT, item LONGTEXT) "
+                    Db.Sql("CREATE PROCEDURE [cip_EmailDistributor](mType VARCHAR(255), mSubject VARCHAR(1000), mBody LONGTEXT, item LONGTEXT) "
                         + "BEGIN INSERT INTO [MailOutbox] ([mType], [mSubject], [mBody], [item]) VALUES (mType, mSubject, mBody, item); END");
                 }
                 Assert.Contains("Email Notification cannot be enabled until DatabaseMail has been configured", client.Text);
@@ -140,7 +127,7 @@ namespace Tests
 
                 Post(client, Dielectric + "txtDisplayName", name, Dielectric + "typeDropDownList", "link", Voltage, null, "btnUserFieldSave", "Save");
                 Assert.Contains("Preferences saved.", client.Text);
-                Assert.Equal("Link", Sql("SELECT [Type] FROM [CIPInformationFields] WHERE [TableID] = 'CAPS' AND [ColumnID] = 'Dielectric' AND [DisplayName] = ?", name));
+                Assert.Equal("Link", Db.Scalar("SELECT [Type] FROM [CIPInformationFields] WHERE [TableID] = 'CAPS' AND [ColumnID] = 'Dielectric' AND [DisplayName] = ?", name));
 
                 Post(client, Dielectric + "txtDisplayName", "changed", "btnUserFieldCancel", "Cancel");
                 Assert.Equal(name, Field(client, Dielectric + "txtDisplayName"));
@@ -169,7 +156,7 @@ namespace Tests
                 try
                 {
                     Post(client, box, name, "btnUserFieldSave", "Save");
-                    Assert.Equal(name, Sql("SELECT [DisplayName] FROM [CIPInformationFields] WHERE [TableID] = ? AND [ColumnID] = ?", c[0], c[1]));
+                    Assert.Equal(name, Db.Scalar("SELECT [DisplayName] FROM [CIPInformationFields] WHERE [TableID] = ? AND [ColumnID] = ?", c[0], c[1]));
                 }
                 finally
                 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.Data.Odbc;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -144,28 +142,12 @@ namespace Tests
             }
         }
 
-        private static void Execute(string connectionString, string sql, params string[] values)
-        {
-            using (OdbcConnection connection = new OdbcConnection(connectionString))
-            using (OdbcCommand command = new OdbcCommand(sql, connection))
-            {
-                foreach (string value in values)
-                {
-                    command.Parameters.AddWithValue("p", value);
-                }
-                connection.Open();
-                command.ExecuteNonQuery();
-            }
-        }
-
         [Fact]
         public void UserChangesPasswordAndReturnsWhereTheyCameFrom()
         {
-            // Read before the site is used: System.Web then takes over ConfigurationManager.
-            string connectionString = ConfigurationManager.AppSettings["ConnectionString"];
             string name = "pw" + Suffix();
             byte[] hash = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("old-pass"));
-            Execute(connectionString, "INSERT INTO Users (UserName, LoweredUserName, Password, Roles, DefaultSearchID) VALUES (?, ?, ?, '', NULL)",
+            Db.Sql("INSERT INTO Users (UserName, LoweredUserName, Password, Roles, DefaultSearchID) VALUES (?, ?, ?, '', NULL)",
                 name, name, BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant());
             try
             {
@@ -190,7 +172,7 @@ namespace Tests
             }
             finally
             {
-                Execute(connectionString, "DELETE FROM Users WHERE UserName = ?", name);
+                Db.Sql("DELETE FROM Users WHERE UserName = ?", name);
             }
         }
     }

@@ -1,5 +1,8 @@
 using System;
 using System.Configuration;
+using System.Data;
+using System.Data.Odbc;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Security.Principal;
@@ -22,6 +25,42 @@ namespace Tests
             HttpContext.Current = context;
             Type clientSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
             typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Activator.CreateInstance(clientSystem, true));
+        }
+
+        /// <summary>
+        /// Runs SQL with ? parameters on the tests' database and returns what it selects.
+        /// </summary>
+        public static DataTable Sql(string sql, params object[] args)
+        {
+            using (OdbcConnection connection = new OdbcConnection(ConfigurationManager.AppSettings["ConnectionString"]))
+            using (OdbcCommand command = new OdbcCommand(sql, connection))
+            {
+                foreach (object arg in args)
+                {
+                    command.Parameters.AddWithValue("p", arg);
+                }
+                connection.Open();
+                DataTable table = new DataTable();
+                using (OdbcDataReader reader = command.ExecuteReader())
+                {
+                    table.Load(reader);
+                }
+                return table;
+            }
+        }
+
+        /// <summary>
+        /// The first value that the SQL selects, as text; empty when it selects nothing.
+        /// </summary>
+        public static string Scalar(string sql, params object[] args)
+        {
+            DataTable table = Sql(sql, args);
+            return table.Rows.Count > 0 && table.Columns.Count > 0 ? Convert.ToString(table.Rows[0][0]) : "";
+        }
+
+        public static string[] Column(DataTable table, string column)
+        {
+            return table.Rows.Cast<DataRow>().Select(row => row[column].ToString()).ToArray();
         }
     }
 }

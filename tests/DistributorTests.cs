@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Data;
-using System.Data.Odbc;
 using System.Linq;
 using SYDALIX.CIP;
 using SYDALIX.CIP.DistributorSearch;
@@ -27,47 +25,23 @@ namespace Tests
             foreach (string name in new[] { "Progress", "StartTime", "EndTime", "Error", "Cancel" })
             {
                 string property = "DistributorSync" + name;
-                DataTable saved = Sql("SELECT [Value] FROM [Properties] WHERE [Property] = ?", property);
+                DataTable saved = Db.Sql("SELECT [Value] FROM [Properties] WHERE [Property] = ?", property);
                 savedProperties[property] = saved.Rows.Count > 0 ? saved.Rows[0][0] : null;
             }
         }
 
         public void Dispose()
         {
-            Sql("DELETE FROM [ManufacturerParts] WHERE [Manufacturer] = ?", "Mfr" + id);
+            Db.Sql("DELETE FROM [ManufacturerParts] WHERE [Manufacturer] = ?", "Mfr" + id);
             foreach (KeyValuePair<string, object> property in savedProperties)
             {
-                Sql("DELETE FROM [Properties] WHERE [Property] = ?", property.Key);
+                Db.Sql("DELETE FROM [Properties] WHERE [Property] = ?", property.Key);
                 if (property.Value != null)
                 {
-                    Sql("INSERT INTO [Properties] ([Property], [Value]) VALUES (?, ?)", property.Key, property.Value);
+                    Db.Sql("INSERT INTO [Properties] ([Property], [Value]) VALUES (?, ?)", property.Key, property.Value);
                 }
             }
             CIPConfiguration.Unload();
-        }
-
-        private static DataTable Sql(string sql, params object[] args)
-        {
-            using (OdbcConnection conn = new OdbcConnection(ConfigurationManager.AppSettings["ConnectionString"]))
-            {
-                conn.Open();
-                OdbcCommand cmd = new OdbcCommand(sql, conn);
-                foreach (object arg in args)
-                {
-                    cmd.Parameters.AddWithValue("p", arg);
-                }
-                DataTable table = new DataTable();
-                using (OdbcDataReader reader = cmd.ExecuteReader())
-                {
-                    table.Load(reader);
-                }
-                return table;
-            }
-        }
-
-        private static string[] Column(DataTable table, string column)
-        {
-            return table.Rows.Cast<DataRow>().Select(r => r[column].ToString()).ToArray();
         }
 
         private DataTable Resistors(int start, int count, bool options, out int matches)
@@ -86,7 +60,7 @@ namespace Tests
 
         private DataRow MfrRow(string mpn)
         {
-            return Sql("SELECT * FROM [ManufacturerParts] WHERE [Manufacturer] = ? AND [Manufacturer PN] = ?", "Mfr" + id, mpn).Rows[0];
+            return Db.Sql("SELECT * FROM [ManufacturerParts] WHERE [Manufacturer] = ? AND [Manufacturer PN] = ?", "Mfr" + id, mpn).Rows[0];
         }
 
         [Fact]
@@ -94,15 +68,15 @@ namespace Tests
         {
             int matches;
             DataTable all = Resistors(0, 100, false, out matches);
-            Assert.Equal(new[] { "FE-1001", "FE-1002", "FE-1003", "FE-1004", "FE-1005", "FE-1006" }, Column(all, "Distributor PN"));
+            Assert.Equal(new[] { "FE-1001", "FE-1002", "FE-1003", "FE-1004", "FE-1005", "FE-1006" }, Db.Column(all, "Distributor PN"));
             Assert.Equal(6, matches);
             Assert.Equal("Distributor", all.Rows[0]["Distributor"]);
 
             DataTable page = Resistors(4, 4, false, out matches);
-            Assert.Equal(new[] { "FE-1005", "FE-1006" }, Column(page, "Distributor PN"));
+            Assert.Equal(new[] { "FE-1005", "FE-1006" }, Db.Column(page, "Distributor PN"));
             Assert.Equal(6, matches);
 
-            Assert.Equal(new[] { "FE-1001", "FE-1003" }, Column(Resistors(0, 100, true, out matches), "Distributor PN"));
+            Assert.Equal(new[] { "FE-1001", "FE-1003" }, Db.Column(Resistors(0, 100, true, out matches), "Distributor PN"));
             Assert.Equal(2, matches);
         }
 
@@ -111,8 +85,8 @@ namespace Tests
         {
             int matches;
             DataTable table = Resistors(0, 3, false, out matches);
-            Assert.Equal(new[] { "$0.10", "$0.08", "USD0.12" }, Column(table, "Price"));
-            Assert.Equal(new[] { "$", "$", "USD" }, Column(table, "PriceCurrency"));
+            Assert.Equal(new[] { "$0.10", "$0.08", "USD0.12" }, Db.Column(table, "Price"));
+            Assert.Equal(new[] { "$", "$", "USD" }, Db.Column(table, "PriceCurrency"));
             Assert.Equal(new[] { 0.10M, 0.08M, 0.12M }, table.Rows.Cast<DataRow>().Select(r => (decimal)r["PriceValue"]).ToArray());
         }
 

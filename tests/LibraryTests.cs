@@ -46,7 +46,7 @@ namespace Tests
             Assert.Equal("ManufacturerParts", table.manufacturers[0].TableName);
             Assert.True(loaded.ManufacturerTable.UsesTable);
             Assert.Equal(2, loaded.ManufacturerTable.PrimaryKeyFields.Count);
-            Assert.True(loaded.ManufacturerTable.PrimaryKeyFields.Contains(loaded.ManufacturerTable.Fields[1]));
+            Assert.Contains(loaded.ManufacturerTable.Fields[1], loaded.ManufacturerTable.PrimaryKeyFields);
             Assert.Equal("Notes", loaded.ComponentManufacturerPartTable.Fields[0].id);
             Assert.Equal(ManufacturerPartStatus.Red, loaded.ManufacturerPartStatusValues["obsolete"]);
         }

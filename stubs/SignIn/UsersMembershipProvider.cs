@@ -1,33 +1,13 @@
 // Stands in for the sign-in service's membership provider: checks and changes the passwords kept in
 // the Users table. Users are made and managed elsewhere, so those members are not supported.
 using System;
-using System.Collections.Specialized;
 using System.Web.Security;
 
 namespace SignIn
 {
     public class UsersMembershipProvider : MembershipProvider
     {
-        private string applicationName = "/";
-
-        public override void Initialize(string name, NameValueCollection config)
-        {
-            if (string.IsNullOrEmpty(name))
-            {
-                name = "UsersMembershipProvider";
-            }
-            base.Initialize(name, config);
-            if (config != null && !string.IsNullOrEmpty(config["applicationName"]))
-            {
-                applicationName = config["applicationName"];
-            }
-        }
-
-        public override string ApplicationName
-        {
-            get { return applicationName; }
-            set { applicationName = value; }
-        }
+        public override string ApplicationName { get; set; } = "/";
 
         public override bool EnablePasswordReset
         {

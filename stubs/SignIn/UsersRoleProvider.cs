@@ -3,33 +3,13 @@
 // supported.
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Web.Security;
 
 namespace SignIn
 {
     public class UsersRoleProvider : RoleProvider
     {
-        private string applicationName = "/";
-
-        public override void Initialize(string name, NameValueCollection config)
-        {
-            if (string.IsNullOrEmpty(name))
-            {
-                name = "UsersRoleProvider";
-            }
-            base.Initialize(name, config);
-            if (config != null && !string.IsNullOrEmpty(config["applicationName"]))
-            {
-                applicationName = config["applicationName"];
-            }
-        }
-
-        public override string ApplicationName
-        {
-            get { return applicationName; }
-            set { applicationName = value; }
-        }
+        public override string ApplicationName { get; set; } = "/";
 
         /// <summary>
         /// The role names as stored, trimmed; empty for an unknown user.
