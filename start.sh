@@ -7,4 +7,6 @@ trap 'bash site.sh stop; bash db/stop.sh' EXIT
 bash db/start.sh
 bash site.sh start
 echo "Sign in at http://127.0.0.1:${SITE_PORT:-8080}/ (Ctrl-C stops)"
-while sleep 3600; do :; done
+trap 'kill $! 2>/dev/null; exit' INT TERM
+sleep infinity &
+wait
