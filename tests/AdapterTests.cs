@@ -191,7 +191,7 @@ namespace Tests
         public void AdvancedSearchOperatorsConditionsTablesAndOrder()
         {
             Part("Resistors", "1", "Description", "alpha one", "Tolerance", "1%");
-            Part("Resistors", "2", "Description", "beta two");
+            Part("Resistors", "2", "Description", "beta\\two");
             Part("CAPS", "3", "Description", "gamma " + id);
             db.AddManufacturerPartToComponentPart("AT" + id + "1", mfr, Mfr("S1", "Active"), F("Notes"), V("note" + id));
             SearchField tolerance = new SearchField("Tolerance", SearchFieldType.Component);
@@ -205,6 +205,7 @@ namespace Tests
             {
                 Assert.Equal(c[2], Search("All", "PART_NUMBER DESC", Row(Description, c[0], c[1], "")));
             }
+            Assert.Equal("2", Search("All", null, Row(Description, "Starts With", "beta\\t", "")));
             Assert.Equal("1", Search("All", null, Row(tolerance, "Contains Data", "", "")));
             Assert.Equal("3,2", Search("All", null, Row(tolerance, "Does Not Contain Data", "", "")));
 

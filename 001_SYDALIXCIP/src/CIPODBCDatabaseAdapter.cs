@@ -1295,6 +1295,9 @@ namespace SYDALIX.CIP
                     }
                     
 
+                    // MariaDB takes a backslash in a LIKE pattern as its escape, so one is doubled to match itself
+                    string likeParameter = row.SearchParameter.Replace( "\\", "\\\\" );
+
                     switch ( row.SearchOperator.ToLowerInvariant() )
                     {
                         case "equals":
@@ -1307,27 +1310,27 @@ namespace SYDALIX.CIP
                             break;
                         case "starts with" :
                             where += column + "LIKE ? ";
-                            parameterValues.Add( new ListItem( column, row.SearchParameter + "%" ) );
+                            parameterValues.Add( new ListItem( column, likeParameter + "%" ) );
                             break;
                         case "does not start with" :
                             where += column + "NOT LIKE ? ";
-                            parameterValues.Add( new ListItem( column, row.SearchParameter + "%" ) );
+                            parameterValues.Add( new ListItem( column, likeParameter + "%" ) );
                             break;
                         case "ends with" :
                             where += column + "LIKE ? ";
-                            parameterValues.Add( new ListItem( column, "%" + row.SearchParameter ) );
+                            parameterValues.Add( new ListItem( column, "%" + likeParameter ) );
                             break;
                         case "does not end with" :
                             where += column + "NOT LIKE ? ";
-                            parameterValues.Add( new ListItem( column, "%" + row.SearchParameter ) );
+                            parameterValues.Add( new ListItem( column, "%" + likeParameter ) );
                             break;
                         case "contains" :
                             where += column + "LIKE ? ";
-                            parameterValues.Add( new ListItem( column, "%" + row.SearchParameter + "%" ) );
+                            parameterValues.Add( new ListItem( column, "%" + likeParameter + "%" ) );
                             break;
                         case "does not contain" :
                             where += column + "NOT LIKE ? ";
-                            parameterValues.Add( new ListItem( column, "%" + row.SearchParameter + "%" ) );
+                            parameterValues.Add( new ListItem( column, "%" + likeParameter + "%" ) );
                             break;
                         case "contains data" :
                             where += column + "IS NOT NULL AND " + column + "<> '' ";
