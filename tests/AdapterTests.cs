@@ -81,10 +81,12 @@ namespace Tests
             ComponentTable caps = configuration.ComponentTables["CAPS"];
             Assert.Equal("Capacitors", caps.name);
             string[] order = caps.fields.Select(f => f.id).ToArray();
+            string separator = db.GetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, ",");
             try
             {
                 caps.name = "Caps " + id;
                 configuration.SaveToDatabase();
+                db.SetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, ";");
                 CIPConfiguration.Unload();
 
                 CIPConfiguration loaded = CIPConfiguration.LoadFromDatabase();
@@ -93,9 +95,11 @@ namespace Tests
                 Assert.Equal("PART_NUMBER", loaded.ComponentTables["CAPS"].primaryKeyField.id);
                 Assert.Equal(new[] { "Manufacturer", "Manufacturer PN" }, loaded.ManufacturerTable.PrimaryKeyFields.Select(f => f.id).ToArray());
                 Assert.Equal("Notes", loaded.ComponentManufacturerPartTable.Fields[0].id);
+                Assert.Equal(";", loaded.ImportExportSeparator);
             }
             finally
             {
+                db.SetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, separator);
                 CIPConfiguration.Unload();
                 CIPConfiguration restore = CIPConfiguration.LoadFromDatabase();
                 restore.ComponentTables["CAPS"].name = "Capacitors";
