@@ -96,9 +96,22 @@ namespace Tests
                 Assert.Equal(new[] { "Manufacturer", "Manufacturer PN" }, loaded.ManufacturerTable.PrimaryKeyFields.Select(f => f.id).ToArray());
                 Assert.Equal("Notes", loaded.ComponentManufacturerPartTable.Fields[0].id);
                 Assert.Equal(";", loaded.ImportExportSeparator);
+
+                // A component table without a key field fails the load; the next load reads again.
+                Db.Sql("INSERT INTO [CIPInformationTables] ([TableID], [DisplayName], [Type]) VALUES (?, ?, 'Component')", "Spare" + id, "Spare" + id);
+                CIPConfiguration.Unload();
+                Assert.Throws<ArgumentOutOfRangeException>(() => CIPConfiguration.LoadFromDatabase());
+                Db.Sql("INSERT INTO [CIPInformationFields] ([TableID], [ColumnID], [IsKey]) VALUES (?, 'PART_NUMBER', 1)", "Spare" + id);
+                CIPConfiguration spare = CIPConfiguration.LoadFromDatabase();
+                Assert.NotNull(spare.ComponentTables["Spare" + id]);
+                spare.ComponentTables.Remove(spare.ComponentTables["Spare" + id]);
+                spare.SaveToDatabase();
+                Assert.Empty(Db.Sql("SELECT [TableID] FROM [CIPInformationTables] WHERE [TableID] = ? UNION SELECT [TableID] FROM [CIPInformationFields] WHERE [TableID] = ?", "Spare" + id, "Spare" + id).Rows);
             }
             finally
             {
+                Db.Sql("DELETE FROM [CIPInformationTables] WHERE [TableID] = ?", "Spare" + id);
+                Db.Sql("DELETE FROM [CIPInformationFields] WHERE [TableID] = ?", "Spare" + id);
                 db.SetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, separator);
                 CIPConfiguration.Unload();
                 CIPConfiguration restore = CIPConfiguration.LoadFromDatabase();
@@ -214,6 +227,7 @@ namespace Tests
             Assert.Equal("3,2", Search("All", null, Row(tolerance, "Does Not Contain Data", "", "")));
 
             Assert.Equal("3,1,2", Search("All", null));
+            Assert.NotEmpty(db.AdvancedSearch(new SearchQuery("", "Capacitors")).Rows);
             Assert.Equal("1,2,3", Search("All", "PART_NUMBER"));
             Assert.Equal("2,1", Search("Resistors", "[PART_NUMBER] DESC"));
             Assert.Equal("3,1", Search("All", null, Row(Description, "Equals", "alpha one", "Or"), Row(Description, "Equals", "gamma " + id, "")));
@@ -450,6 +464,14 @@ namespace Tests
             string[] actions = links.Rows.Cast<DataRow>().Select(r => r["Manufacturer PN"] + " " + r["Action"]).ToArray();
             Assert.Equal("H1 Removed", actions[0]);
             Assert.Equal(new[] { "H1 Added", "H1 Removed", "H1 Updated", "H2 Added" }, actions.OrderBy(s => s));
+
+            // The lookups behind the histories and associations leave no connection open.
+            string open = Db.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST");
+            db.GetComponentPartHistory(pn);
+            db.GetManufacturerPartHistory(mfr, "H2");
+            db.GetComponentPartsWtihManufacturerPart(mfr, "H2");
+            MfrPNs(pn);
+            Assert.Equal(open, Db.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST"));
         }
 
         [Fact]

@@ -123,6 +123,11 @@ namespace Tests
             Assert.Equal("Res", searchFields[2].Name);
             Assert.NotEqual(searchFields[0], searchFields[1]);
             Assert.Equal(new SearchField("X", " ", SearchFieldType.Component), new SearchField("X", SearchFieldType.Component));
+            SearchField unnamed = new SearchField("X", "Name", SearchFieldType.Component);
+            unnamed.Name = null;
+            Assert.Equal("X", unnamed.Name);
+            Assert.Equal(new SearchField(null, SearchFieldType.Component), new SearchField(null, SearchFieldType.Component));
+            Assert.Equal(0, new SearchField(null, SearchFieldType.Component).CompareTo(new SearchField(null, SearchFieldType.Component)));
 
             List<DataField> dataFields = new List<DataField>();
             dataFields.Add(new DataField("B", "Voltage", 0));

@@ -86,150 +86,154 @@ namespace SYDALIX.CIP {
                 if (_uniqueInstance == null) {
                     Global.Logger.LogInfo("Loading CIP Configuration");
                     _uniqueInstance = new CIPConfiguration();
-
-                    // Load simple incremental part number and part attribute information.. nice and easy
-                    _uniqueInstance.ComponentPartNumberField = databaseAdapter.GetProperty(CIPConfiguration.COMPONENT_PN_PROPERTY, CIPConfiguration.DEFAULT_COMPONENT_PN_FIELD);
-                    _uniqueInstance.ManufacturerNameField = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_FIELD);
-                    _uniqueInstance.ManufacturerPartNumberField = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PN_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_PN_FIELD);
-                    _uniqueInstance.PartTypeField = databaseAdapter.GetProperty(CIPConfiguration.PART_TYPE_PROPERTY, CIPConfiguration.DEFAULT_PART_TYPE_FIELD);
-                    Boolean parsedBool;
-                    // A stored value that is not "True" or "False" in any case falls back to the
-                    // default instead of throwing. The same applies to the width and to the status
-                    // flag below.
-                    if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_ENALBED_PROPERTY, CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED.ToString()), out parsedBool)) {
-                        parsedBool = CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED;
-                    }
-                    _uniqueInstance.IncrementalPNEnabled = parsedBool;
-                    _uniqueInstance.PartNumberPrefix = databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_PREFIX_PROPERTY, CIPConfiguration.DEFAULT_PN_PREFIX);
-                    int parsedInt;
-                    if (!int.TryParse(databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_WIDTH_PROPERTY, CIPConfiguration.DEFAULT_PN_WIDTH.ToString()), out parsedInt)) {
-                        parsedInt = CIPConfiguration.DEFAULT_PN_WIDTH;
-                    }
-                    _uniqueInstance.PartNumberWidth = parsedInt;
-                    _uniqueInstance.ImportExportSeparator = databaseAdapter.GetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, CIPConfiguration.DEFAULT_IMPORT_EXPORT_SEPARATOR);
-                    if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_ENABLED_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_PART_STATUS_ENABLED.ToString()), out parsedBool)) {
-                        parsedBool = CIPConfiguration.DEFAULT_MANUFACTURER_PART_STATUS_ENABLED;
-                    }
-                    _uniqueInstance.ManufacturerPartStatusEnabled = parsedBool;
-                    if (_uniqueInstance.ManufacturerPartStatusEnabled) {
-                        String mfrPartField = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_FIELD_PROPERTY);
-                        String mfrPartValues = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_VALUES_PROPERTY);
-                        // The status field and values are only replaced when both are stored. If
-                        // either one is missing, the empty SearchField and dictionary made by the
-                        // constructor are kept, even though status is enabled.
-                        if (!String.IsNullOrEmpty(mfrPartField) && !String.IsNullOrEmpty(mfrPartValues)) {
-                            _uniqueInstance.ManufacturerPartStatusField = XMLSerializationUtility.Deserialize<SearchField>(mfrPartField);
-                            _uniqueInstance.ManufacturerPartStatusValues = XMLSerializationUtility.Deserialize<SerializableDictionary<String, ManufacturerPartStatus>>(mfrPartValues);
+                    // A load that fails part way clears the instance, so the next call reads again.
+                    try {
+                        // Load simple incremental part number and part attribute information.. nice and easy
+                        _uniqueInstance.ComponentPartNumberField = databaseAdapter.GetProperty(CIPConfiguration.COMPONENT_PN_PROPERTY, CIPConfiguration.DEFAULT_COMPONENT_PN_FIELD);
+                        _uniqueInstance.ManufacturerNameField = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_FIELD);
+                        _uniqueInstance.ManufacturerPartNumberField = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PN_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_PN_FIELD);
+                        _uniqueInstance.PartTypeField = databaseAdapter.GetProperty(CIPConfiguration.PART_TYPE_PROPERTY, CIPConfiguration.DEFAULT_PART_TYPE_FIELD);
+                        Boolean parsedBool;
+                        // A stored value that is not "True" or "False" in any case falls back to the
+                        // default instead of throwing. The same applies to the width and to the status
+                        // flag below.
+                        if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_ENALBED_PROPERTY, CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED.ToString()), out parsedBool)) {
+                            parsedBool = CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED;
                         }
-                    }
-
-                    // Unlike the fields read above, a stored sort direction that is not a
-                    // SortDirection name is not replaced by the default: Enum.Parse throws and the
-                    // load fails. The parse ignores case, so "descending" is accepted.
-                    _uniqueInstance.PNSortDirection = (SortDirection)Enum.Parse(typeof(SortDirection), databaseAdapter.GetProperty(CIPConfiguration.PN_SORT_DIRECTION_PROPERTY, CIPConfiguration.DEFAULT_PN_SORT_DIRECTION.ToString()), true);
-
-                    // Now with more complicated component and manufacturer table data and field information.. lets use a dataset
-                    DataSet cipConfiguration = databaseAdapter.GetCIPConfiguration();
-                    DataTable cipTableConfiguration = cipConfiguration.Tables["CIPInformationTables"];
-
-                    foreach (DataRow tableRow in cipTableConfiguration.Rows) {
-                        String tableID = tableRow["TableID"].ToString();
-                        String displayName = tableRow["DisplayName"].ToString();
-                        displayName = displayName.Trim() == "" ? tableID : displayName;  // Default display name to ID
-
-                        // Enum.Parse throws on an unknown table type, so one bad row in
-                        // CIPInformationTables aborts the whole load. By then _uniqueInstance is
-                        // already set, and later calls return that partly filled instance.
-                        CIPTableType type = (CIPTableType)Enum.Parse(typeof(CIPTableType), tableRow["Type"].ToString(), true);
-                        Boolean usesTable = (Boolean)tableRow["UsesTable"];
-
-                        List<DataRow> fieldRowList = new List<DataRow>(tableRow.GetChildRows("Table_Fields"));
-                        // Fields are ordered by their Order column, and ties are broken by display
-                        // name. SaveToDatabase writes Order as 0, 1, 2 in list order, so a save
-                        // followed by a load keeps the field order.
-                        fieldRowList.Sort(CompareFieldDataRows);
-
-                        List<DataField> tableFieldArray = new List<DataField>();
-                        List<DataField> keyFieldArray = new List<DataField>();
-
-                        foreach (DataRow fieldRow in fieldRowList) {
-                            String fieldID = fieldRow["ColumnID"].ToString();
-                            String fieldDisplayName = fieldRow["DisplayName"].ToString();
-                            fieldDisplayName = fieldDisplayName.Trim() == "" ? fieldID : fieldDisplayName;  // Default display name to ID
-
-                            // Unlike the table type, the field type is parsed case-sensitively, so
-                            // "link" in the database throws while "Link" works. SaveToDatabase
-                            // always writes the exact enum names.
-                            CIPFieldType fieldType = (CIPFieldType)Enum.Parse(typeof(CIPFieldType), fieldRow["Type"].ToString());
-
-                            int size = int.Parse(fieldRow["Size"].ToString());
-                            int order = int.Parse(fieldRow["Order"].ToString());
-                            Boolean isKey = (Boolean)fieldRow["IsKey"];
-                            Boolean isEditable = (Boolean)fieldRow["IsEditable"];
-                            Boolean isShown = (Boolean)fieldRow["IsShown"];
-                            Boolean isSearchable = (Boolean)fieldRow["IsSearchable"];
-                            Boolean allowsNull = (Boolean)fieldRow["AllowsNull"];
-                            Boolean allowsRules = (Boolean)fieldRow["AllowsRules"];
-                            Boolean isUserEditable = (Boolean)fieldRow["IsUserEditable"];
-
-                            DataField tableField = new DataField();
-                            tableField.id = fieldID;
-                            tableField.name = fieldDisplayName;
-                            tableField.isLink = fieldType == CIPFieldType.Link;
-                            tableField.size = (uint)size;
-                            tableField.isEditable = isEditable;
-                            tableField.isShown = isShown;
-                            tableField.isSearchable = isSearchable;
-                            tableField.allowsNull = allowsNull;
-                            tableField.allowsRules = allowsRules;
-                            tableField.isUserEditable = isUserEditable;
-                            tableField.allowsNull = allowsNull;
-
-                            if (isKey) {
-                                keyFieldArray.Add(tableField);
+                        _uniqueInstance.IncrementalPNEnabled = parsedBool;
+                        _uniqueInstance.PartNumberPrefix = databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_PREFIX_PROPERTY, CIPConfiguration.DEFAULT_PN_PREFIX);
+                        int parsedInt;
+                        if (!int.TryParse(databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_WIDTH_PROPERTY, CIPConfiguration.DEFAULT_PN_WIDTH.ToString()), out parsedInt)) {
+                            parsedInt = CIPConfiguration.DEFAULT_PN_WIDTH;
+                        }
+                        _uniqueInstance.PartNumberWidth = parsedInt;
+                        _uniqueInstance.ImportExportSeparator = databaseAdapter.GetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, CIPConfiguration.DEFAULT_IMPORT_EXPORT_SEPARATOR);
+                        if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_ENABLED_PROPERTY, CIPConfiguration.DEFAULT_MANUFACTURER_PART_STATUS_ENABLED.ToString()), out parsedBool)) {
+                            parsedBool = CIPConfiguration.DEFAULT_MANUFACTURER_PART_STATUS_ENABLED;
+                        }
+                        _uniqueInstance.ManufacturerPartStatusEnabled = parsedBool;
+                        if (_uniqueInstance.ManufacturerPartStatusEnabled) {
+                            String mfrPartField = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_FIELD_PROPERTY);
+                            String mfrPartValues = databaseAdapter.GetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_VALUES_PROPERTY);
+                            // The status field and values are only replaced when both are stored. If
+                            // either one is missing, the empty SearchField and dictionary made by the
+                            // constructor are kept, even though status is enabled.
+                            if (!String.IsNullOrEmpty(mfrPartField) && !String.IsNullOrEmpty(mfrPartValues)) {
+                                _uniqueInstance.ManufacturerPartStatusField = XMLSerializationUtility.Deserialize<SearchField>(mfrPartField);
+                                _uniqueInstance.ManufacturerPartStatusValues = XMLSerializationUtility.Deserialize<SerializableDictionary<String, ManufacturerPartStatus>>(mfrPartValues);
                             }
-                            tableFieldArray.Add(tableField);
                         }
 
-                        if (type == CIPTableType.Component) {
-                            ComponentTable componentTable = new ComponentTable(tableID, displayName);
-                            componentTable.fields.AddRange(tableFieldArray);
-                            // A component table needs at least one field with IsKey set. Otherwise
-                            // indexing keyFieldArray[0] throws. When several fields are keys, only
-                            // the first after sorting becomes the primary key.
-                            componentTable.primaryKeyField = keyFieldArray[0];
+                        // Unlike the fields read above, a stored sort direction that is not a
+                        // SortDirection name is not replaced by the default: Enum.Parse throws and the
+                        // load fails. The parse ignores case, so "descending" is accepted.
+                        _uniqueInstance.PNSortDirection = (SortDirection)Enum.Parse(typeof(SortDirection), databaseAdapter.GetProperty(CIPConfiguration.PN_SORT_DIRECTION_PROPERTY, CIPConfiguration.DEFAULT_PN_SORT_DIRECTION.ToString()), true);
 
-                            _uniqueInstance._componentTables.Add(componentTable);
-                        } else if (type == CIPTableType.Manufacturer) {
-                            ManufacturerTable mfrTable = new SYDALIX.CIP.ManufacturerTable();
-                            // The table name is only stored for a manufacturer table that uses its
-                            // own table. Otherwise TableName stays unset, and SaveToDatabase then
-                            // writes the fixed ID "ManufacturerInnerTable" in its place.
-                            if (usesTable) {
-                                mfrTable.TableName = tableID;
+                        // Now with more complicated component and manufacturer table data and field information.. lets use a dataset
+                        DataSet cipConfiguration = databaseAdapter.GetCIPConfiguration();
+                        DataTable cipTableConfiguration = cipConfiguration.Tables["CIPInformationTables"];
+
+                        foreach (DataRow tableRow in cipTableConfiguration.Rows) {
+                            String tableID = tableRow["TableID"].ToString();
+                            String displayName = tableRow["DisplayName"].ToString();
+                            displayName = displayName.Trim() == "" ? tableID : displayName;  // Default display name to ID
+
+                            // Enum.Parse throws on an unknown table type, so one bad row in
+                            // CIPInformationTables aborts the whole load.
+                            CIPTableType type = (CIPTableType)Enum.Parse(typeof(CIPTableType), tableRow["Type"].ToString(), true);
+                            Boolean usesTable = (Boolean)tableRow["UsesTable"];
+
+                            List<DataRow> fieldRowList = new List<DataRow>(tableRow.GetChildRows("Table_Fields"));
+                            // Fields are ordered by their Order column, and ties are broken by display
+                            // name. SaveToDatabase writes Order as 0, 1, 2 in list order, so a save
+                            // followed by a load keeps the field order.
+                            fieldRowList.Sort(CompareFieldDataRows);
+
+                            List<DataField> tableFieldArray = new List<DataField>();
+                            List<DataField> keyFieldArray = new List<DataField>();
+
+                            foreach (DataRow fieldRow in fieldRowList) {
+                                String fieldID = fieldRow["ColumnID"].ToString();
+                                String fieldDisplayName = fieldRow["DisplayName"].ToString();
+                                fieldDisplayName = fieldDisplayName.Trim() == "" ? fieldID : fieldDisplayName;  // Default display name to ID
+
+                                // Unlike the table type, the field type is parsed case-sensitively, so
+                                // "link" in the database throws while "Link" works. SaveToDatabase
+                                // always writes the exact enum names.
+                                CIPFieldType fieldType = (CIPFieldType)Enum.Parse(typeof(CIPFieldType), fieldRow["Type"].ToString());
+
+                                int size = int.Parse(fieldRow["Size"].ToString());
+                                int order = int.Parse(fieldRow["Order"].ToString());
+                                Boolean isKey = (Boolean)fieldRow["IsKey"];
+                                Boolean isEditable = (Boolean)fieldRow["IsEditable"];
+                                Boolean isShown = (Boolean)fieldRow["IsShown"];
+                                Boolean isSearchable = (Boolean)fieldRow["IsSearchable"];
+                                Boolean allowsNull = (Boolean)fieldRow["AllowsNull"];
+                                Boolean allowsRules = (Boolean)fieldRow["AllowsRules"];
+                                Boolean isUserEditable = (Boolean)fieldRow["IsUserEditable"];
+
+                                DataField tableField = new DataField();
+                                tableField.id = fieldID;
+                                tableField.name = fieldDisplayName;
+                                tableField.isLink = fieldType == CIPFieldType.Link;
+                                tableField.size = (uint)size;
+                                tableField.isEditable = isEditable;
+                                tableField.isShown = isShown;
+                                tableField.isSearchable = isSearchable;
+                                tableField.allowsNull = allowsNull;
+                                tableField.allowsRules = allowsRules;
+                                tableField.isUserEditable = isUserEditable;
+                                tableField.allowsNull = allowsNull;
+
+                                if (isKey) {
+                                    keyFieldArray.Add(tableField);
+                                }
+                                tableFieldArray.Add(tableField);
                             }
-                            mfrTable.UsesTable = usesTable;
-                            mfrTable.Fields.AddRange(tableFieldArray);
-                            mfrTable.PrimaryKeyFields.AddRange(keyFieldArray);
-                            // Only one manufacturer table is kept. If several rows have the
-                            // Manufacturer type, the last one read wins, and the same is true of
-                            // the component manufacturer part table.
-                            _uniqueInstance._manufacturerTable = mfrTable;
-                        } else if (type == CIPTableType.ComponentManufacturerPart) {
-                            ComponentManufacturerPartTable compMfrTable = new SYDALIX.CIP.ComponentManufacturerPartTable();
-                            compMfrTable.TableName = tableID;
-                            compMfrTable.Fields.AddRange(tableFieldArray);
-                            _uniqueInstance._componentManufacturerPartTable = compMfrTable;
-                        }
-                    }
 
-                    // Manufacturer Tables are now listed separately, add them to the respective component tables for now.
-                    foreach (ComponentTable componentTable in _uniqueInstance.ComponentTables) {
-                        if (componentTable.manufacturers == null) {
-                            componentTable.manufacturers = new ManufacturerTableList();
+                            if (type == CIPTableType.Component) {
+                                ComponentTable componentTable = new ComponentTable(tableID, displayName);
+                                componentTable.fields.AddRange(tableFieldArray);
+                                // A component table needs at least one field with IsKey set. Otherwise
+                                // indexing keyFieldArray[0] throws. When several fields are keys, only
+                                // the first after sorting becomes the primary key.
+                                componentTable.primaryKeyField = keyFieldArray[0];
+
+                                _uniqueInstance._componentTables.Add(componentTable);
+                            } else if (type == CIPTableType.Manufacturer) {
+                                ManufacturerTable mfrTable = new SYDALIX.CIP.ManufacturerTable();
+                                // The table name is only stored for a manufacturer table that uses its
+                                // own table. Otherwise TableName stays unset, and SaveToDatabase then
+                                // writes the fixed ID "ManufacturerInnerTable" in its place.
+                                if (usesTable) {
+                                    mfrTable.TableName = tableID;
+                                }
+                                mfrTable.UsesTable = usesTable;
+                                mfrTable.Fields.AddRange(tableFieldArray);
+                                mfrTable.PrimaryKeyFields.AddRange(keyFieldArray);
+                                // Only one manufacturer table is kept. If several rows have the
+                                // Manufacturer type, the last one read wins, and the same is true of
+                                // the component manufacturer part table.
+                                _uniqueInstance._manufacturerTable = mfrTable;
+                            } else if (type == CIPTableType.ComponentManufacturerPart) {
+                                ComponentManufacturerPartTable compMfrTable = new SYDALIX.CIP.ComponentManufacturerPartTable();
+                                compMfrTable.TableName = tableID;
+                                compMfrTable.Fields.AddRange(tableFieldArray);
+                                _uniqueInstance._componentManufacturerPartTable = compMfrTable;
+                            }
                         }
-                        componentTable.manufacturers.Clear();
-                        componentTable.manufacturers.Add(_uniqueInstance.ManufacturerTable);
+
+                        // Manufacturer Tables are now listed separately, add them to the respective component tables for now.
+                        foreach (ComponentTable componentTable in _uniqueInstance.ComponentTables) {
+                            if (componentTable.manufacturers == null) {
+                                componentTable.manufacturers = new ManufacturerTableList();
+                            }
+                            componentTable.manufacturers.Clear();
+                            componentTable.manufacturers.Add(_uniqueInstance.ManufacturerTable);
+                        }
+                    } catch {
+                        _uniqueInstance = null;
+                        throw;
                     }
                 }
             }

@@ -692,6 +692,14 @@ namespace SYDALIX.CIP
                 tablesAdapter.Fill( cipInformationTables );
                 cipInformationTables.PrimaryKey = new DataColumn[] { cipInformationTables.Columns[ "TableID" ] };
                 cipInformationTables.Load( cipConfiguration.Tables[ "CIPInformationTables" ].CreateDataReader(), LoadOption.Upsert );
+                // Upsert keeps rows that the configuration no longer holds, so those are deleted
+                foreach ( DataRow tableRow in cipInformationTables.Select() )
+                {
+                    if ( cipConfiguration.Tables[ "CIPInformationTables" ].Rows.Find( tableRow[ "TableID" ] ) == null )
+                    {
+                        tableRow.Delete();
+                    }
+                }
 
                 tablesAdapter.InsertCommand = tablesBuilder.GetInsertCommand( false );
                 tablesAdapter.UpdateCommand = tablesBuilder.GetUpdateCommand( false );
@@ -708,6 +716,13 @@ namespace SYDALIX.CIP
                 fieldsAdapter.Fill( cipInformationFields );
                 cipInformationFields.PrimaryKey = new DataColumn[] { cipInformationFields.Columns[ "TableID" ], cipInformationFields.Columns[ "ColumnID" ] };
                 cipInformationFields.Load( cipConfiguration.Tables[ "CIPInformationFields" ].CreateDataReader(), LoadOption.Upsert );
+                foreach ( DataRow fieldRow in cipInformationFields.Select() )
+                {
+                    if ( cipConfiguration.Tables[ "CIPInformationFields" ].Rows.Find( new object[] { fieldRow[ "TableID" ], fieldRow[ "ColumnID" ] } ) == null )
+                    {
+                        fieldRow.Delete();
+                    }
+                }
 
                 fieldsAdapter.InsertCommand = fieldsBuilder.GetInsertCommand( false );
                 fieldsAdapter.UpdateCommand = fieldsBuilder.GetUpdateCommand( false );
@@ -1172,7 +1187,7 @@ namespace SYDALIX.CIP
                 order = "1, 2";
             }
 
-            if ( searchQuery.Table.Equals( "All" ) || String.IsNullOrEmpty( searchQuery.Table ) )
+            if ( String.IsNullOrEmpty( searchQuery.Table ) || searchQuery.Table.Equals( "All" ) )
             {
                 tables.AddRange( Global.Configuration.ComponentTables );
             }
@@ -1263,7 +1278,7 @@ namespace SYDALIX.CIP
                     where += "m.[RowID] = cm.[ManufacturerGUID] ";
                 }
                 
-                where += "WHERE ";
+                where += searchQuery.SearchRows.Count > 0 ? "WHERE " : "";
 
                 foreach ( SearchRow row in searchQuery.SearchRows )
                 {
@@ -1539,6 +1554,11 @@ namespace SYDALIX.CIP
                     partNumberArray += ", ";
                 }
                 partNumberArray += "'" + row[ partNumberField ].ToString().Replace( "'", "''" )  + "'";
+            }
+            // An empty table still gives the IN lists below a value, one that matches nothing
+            if ( partNumberArray == "" )
+            {
+                partNumberArray = "NULL";
             }
 
             cmdText = "";
@@ -2190,6 +2210,7 @@ namespace SYDALIX.CIP
                 {
                     retVal = reader[ "RowID" ].ToString();
                 }
+                reader.Close();
             }
 
             return retVal;
@@ -2236,6 +2257,7 @@ namespace SYDALIX.CIP
                 {
                     category = reader[ "Table" ].ToString();
                 }
+                reader.Close();
             }
 
             return category;
@@ -2764,6 +2786,7 @@ namespace SYDALIX.CIP
             {
                 retVal = reader[ "RowID" ].ToString();
             }
+            reader.Close();
 
             return retVal;
         }
@@ -2960,6 +2983,7 @@ namespace SYDALIX.CIP
             {
                 parts.Add( reader[ Global.Configuration.ComponentPartNumberField ].ToString() );
             }
+            reader.Close();
 
             return parts;
         }
@@ -3098,6 +3122,7 @@ namespace SYDALIX.CIP
 
                 mfrs.Add( mfr );
             }
+            reader.Close();
 
             return mfrs;
         }

@@ -26,12 +26,12 @@ namespace SYDALIX.CIP
         [XmlAttribute]
         public string Name
         {
-            // The getter can write to the field: a name that is empty or all whitespace is
+            // The getter can write to the field: a name that is null, empty or all whitespace is
             // replaced with the id, so later reads return the id.
             get 
             {
                 // if the name is blank, return the id of the field.
-                if (string.IsNullOrEmpty(name.Trim()))
+                if (string.IsNullOrWhiteSpace(name))
                 {
                     // This copies the id into the field permanently, so setting the id afterwards
                     // does not change Name again.
@@ -91,9 +91,9 @@ namespace SYDALIX.CIP
 
             // Type and ID are checked before Name because reading Name can replace a blank name
             // with the id.
-            if (this.Type.Equals(other.Type) && this.ID.Equals(other.ID))
+            if (this.Type.Equals(other.Type) && string.Equals(this.ID, other.ID))
             {
-                equal = this.Name.Equals(other.Name);
+                equal = string.Equals(this.Name, other.Name);
             }
 
             return equal;
@@ -115,9 +115,9 @@ namespace SYDALIX.CIP
 
                 // Uses the same rule as Equals(SearchField), so both overloads agree for a
                 // SearchField argument.
-                if (this.Type.Equals(other.Type) && this.ID.Equals(other.ID))
+                if (this.Type.Equals(other.Type) && string.Equals(this.ID, other.ID))
                 {
-                    equal = this.Name.Equals(other.Name);
+                    equal = string.Equals(this.Name, other.Name);
                 }
             }
 
@@ -141,12 +141,12 @@ namespace SYDALIX.CIP
         {
             // Orders by Name first, then ID, then Type. For example "Cap"/"2" sorts before
             // "Res"/"1" whatever their ids are.
-            int result = this.Name.CompareTo(other.Name);
+            int result = string.Compare(this.Name, other.Name);
 
             // if the names match, check the id.
             if (result == 0)
             {
-                result = this.ID.CompareTo(other.ID);
+                result = string.Compare(this.ID, other.ID);
 
                 // if the ids match, check the type.
                 if (result == 0)
