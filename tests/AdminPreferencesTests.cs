@@ -231,6 +231,8 @@ namespace Tests
                 Post(client, "mfrStatusFieldDropDownList", "", "mfrStatusSaveButton", "Save");
                 Assert.Contains("Please select a field to match against.", client.Text);
 
+                // A per-part field of the same name is listed first.
+                Db.Sql("UPDATE [CIPInformationFields] SET [DisplayName] = 'Status' WHERE [TableID] = 'ComponentManufacturerParts' AND [ColumnID] = 'Notes'");
                 Post(client, "mfrStatusFieldDropDownList", "M|Status|Status", "mfrStatusSaveButton", "Save");
                 Assert.Contains("Saved.", client.Text);
                 client.Get("AdminPreferences.aspx");
@@ -239,11 +241,16 @@ namespace Tests
                 Assert.Empty(client.Options(P + "mfrRedStatusListBox"));
 
                 PostBack(client, "mfrStatusEnableCheckBox", null);
+                // Without a manufacturer table the page still redraws the section.
+                Db.Sql("DELETE FROM [CIPInformationTables] WHERE [TableID] = 'ManufacturerParts'");
                 Post(client, "mfrStatusSaveButton", "Save");
+                Assert.Contains("Saved.", client.Text);
                 Assert.Equal("False", Global.dbAdapter.GetProperty("ManufacturerPartStatusEnabled"));
             }
             finally
             {
+                Db.Sql("INSERT IGNORE INTO [CIPInformationTables] ([TableID], [DisplayName], [Type], [UsesTable]) VALUES ('ManufacturerParts', 'ManufacturerParts', 'Manufacturer', 1)");
+                Db.Sql("UPDATE [CIPInformationFields] SET [DisplayName] = 'Notes' WHERE [TableID] = 'ComponentManufacturerParts' AND [ColumnID] = 'Notes'");
                 Global.dbAdapter.SetProperty(names[1], saved[1]);
                 Global.dbAdapter.SetProperty(names[2], saved[2]);
                 // Saving "disabled" on the page makes the site read the configuration again.

@@ -157,8 +157,11 @@ namespace Tests
         public void ClearRemovesTheUsersBom()
         {
             Upload(name + ".csv", Bom());
+            AddFields(1);
             client.Post(F("clearUploadButton", "Clear"));
             Assert.Empty(Rows(client));
+            client.Post(F("AdditionalField0", "M|Manufacturer|Manufacturer", "updateBomBtn", "Update BOM"));
+            Assert.Contains("You did not specify a file to upload.", client.Text);
 
             client.Get("AdvancedExport.aspx");
             Assert.Empty(client.Options(P + "partNumberFieldDDL"));

@@ -609,9 +609,11 @@ namespace SYDALIX.CIP {
 
 
 			//add manufacturer fields
-			foreach (DataField df in Global.Configuration.ManufacturerTable.Fields) {
-				if (df.isSearchable && (!mfrFields.HasField(df))) {
-					mfrFields.Add(df);
+			if (Global.Configuration.ManufacturerTable != null) {
+				foreach (DataField df in Global.Configuration.ManufacturerTable.Fields) {
+					if (df.isSearchable && (!mfrFields.HasField(df))) {
+						mfrFields.Add(df);
+					}
 				}
 			}
 
@@ -687,9 +689,11 @@ namespace SYDALIX.CIP {
 				mfrStatusFieldDropDownList.Items.Add(li);
 			}
 
-			//set the selected item
-			if (mfrStatusFieldDropDownList.Items.FindByText(Global.Configuration.ManufacturerPartStatusField.Name) != null) {
-				mfrStatusFieldDropDownList.SelectedValue = mfrStatusFieldDropDownList.Items.FindByText(Global.Configuration.ManufacturerPartStatusField.Name).Value;
+			//set the selected item, by the same "type|id|name" value that GetStatusFields gives it
+			SearchField statusField = Global.Configuration.ManufacturerPartStatusField;
+			string statusValue = (statusField.Type == SearchFieldType.ComponentManufacturer ? "CM" : "M") + "|" + statusField.ID + "|" + statusField.Name;
+			if (mfrStatusFieldDropDownList.Items.FindByValue(statusValue) != null) {
+				mfrStatusFieldDropDownList.SelectedValue = statusValue;
 			}
 
 			//setup status lists
@@ -749,10 +753,10 @@ namespace SYDALIX.CIP {
 		protected void mfrRedStatusAddButton_Click(object sender, EventArgs e) {
 			if (!string.IsNullOrEmpty(mfrRedStatusTextBox.Text.Trim())) {
 				//first, remove the value from all lists
-				RemoveFromAllStatuses(mfrRedStatusTextBox.Text.ToLower());
+				RemoveFromAllStatuses(mfrRedStatusTextBox.Text.Trim().ToLower());
 
 				//next, add it to the red list
-				mfrRedStatusListBox.Items.Add(new ListItem(mfrRedStatusTextBox.Text.ToLower()));
+				mfrRedStatusListBox.Items.Add(new ListItem(mfrRedStatusTextBox.Text.Trim().ToLower()));
 
 				//clear the textboxes
 				ClearStatusAddTextBoxes();
@@ -762,10 +766,10 @@ namespace SYDALIX.CIP {
 		protected void mfrGreenStatusAddButton_Click(object sender, EventArgs e) {
 			if (!string.IsNullOrEmpty(mfrGreenStatusTextBox.Text.Trim())) {
 				//first, remove the value from all lists
-				RemoveFromAllStatuses(mfrGreenStatusTextBox.Text.ToLower());
+				RemoveFromAllStatuses(mfrGreenStatusTextBox.Text.Trim().ToLower());
 
 				//next, add it to the green list
-				mfrGreenStatusListBox.Items.Add(new ListItem(mfrGreenStatusTextBox.Text.ToLower()));
+				mfrGreenStatusListBox.Items.Add(new ListItem(mfrGreenStatusTextBox.Text.Trim().ToLower()));
 
 				//clear the textboxes
 				ClearStatusAddTextBoxes();
@@ -775,10 +779,10 @@ namespace SYDALIX.CIP {
 		protected void mfrBlueStatusAddButton_Click(object sender, EventArgs e) {
 			if (!string.IsNullOrEmpty(mfrBlueStatusTextBox.Text.Trim())) {
 				//first, remove the value from all lists
-				RemoveFromAllStatuses(mfrBlueStatusTextBox.Text.ToLower());
+				RemoveFromAllStatuses(mfrBlueStatusTextBox.Text.Trim().ToLower());
 
 				//next, add it to the blue list
-				mfrBlueStatusListBox.Items.Add(new ListItem(mfrBlueStatusTextBox.Text.ToLower()));
+				mfrBlueStatusListBox.Items.Add(new ListItem(mfrBlueStatusTextBox.Text.Trim().ToLower()));
 
 				//clear the textboxes
 				ClearStatusAddTextBoxes();
@@ -788,10 +792,10 @@ namespace SYDALIX.CIP {
 		protected void mfrYellowStatusAddButton_Click(object sender, EventArgs e) {
 			if (!string.IsNullOrEmpty(mfrYellowStatusTextBox.Text.Trim())) {
 				//first, remove the value from all lists
-				RemoveFromAllStatuses(mfrYellowStatusTextBox.Text.ToLower());
+				RemoveFromAllStatuses(mfrYellowStatusTextBox.Text.Trim().ToLower());
 
 				//next, add it to the yellow list
-				mfrYellowStatusListBox.Items.Add(new ListItem(mfrYellowStatusTextBox.Text.ToLower()));
+				mfrYellowStatusListBox.Items.Add(new ListItem(mfrYellowStatusTextBox.Text.Trim().ToLower()));
 
 				//clear the textboxes
 				ClearStatusAddTextBoxes();

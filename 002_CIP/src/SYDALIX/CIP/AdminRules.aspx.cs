@@ -214,7 +214,7 @@ namespace SYDALIX.CIP
 					}
 
 					ruleField = rule.Field;
-					litRuleField.Text += BuildFieldDropDown("ddlRuleField", rule.Field, false, true, "", true);
+					litRuleField.Text = BuildFieldDropDown("ddlRuleField", rule.Field, false, true, "", true);
 					ddlBlockDelim.SelectedValue = rule.BlockDelimiter;
 					FirstEdit = true;
 				}
@@ -238,7 +238,7 @@ namespace SYDALIX.CIP
 					litRuleID.Text = "New Rule";
 					txtRuleID.Text = "-1";
 					ruleField = "";
-					litRuleField.Text += BuildFieldDropDown("ddlRuleField", ruleField, false, true, "", true);
+					litRuleField.Text = BuildFieldDropDown("ddlRuleField", ruleField, false, true, "", true);
 					ddlBlockDelim.SelectedValue = "";
 					txtNumBlocks.Text = "1";
 				}

@@ -153,7 +153,7 @@ namespace SYDALIX.CIP
                 {
                     for (int j = 0; j < searchableFields.Count; j++)
                     {
-                        if (searchableFields[j].Value != Global.Configuration.ComponentTables[0].primaryKeyField.id)
+                        if (!searchableFields[j].Value.StartsWith("C|" + Global.Configuration.ComponentTables[0].primaryKeyField.id + "|"))
                         {
                             additionalFieldList[i].Items.Add(searchableFields[j]);
                         }
@@ -462,6 +462,11 @@ namespace SYDALIX.CIP
             DataTable bom = new DataTable();
 
             primaryKeyField = partNumberFieldDDL.SelectedValue;
+            if (bomFile == null)
+            {
+                bomErrorLbl.Text = "You did not specify a file to upload.";
+                return new DataTable();
+            }
             bom = GetBaseData(bomFile);
 
             dataFields.Add(new SearchField(Global.Configuration.ComponentPartNumberField, SearchFieldType.Component));
