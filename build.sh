@@ -5,5 +5,5 @@ cd "$(dirname "$0")"
 exec 9>/tmp/cip-build.lock
 flock 9
 dotnet build tests/Tests.csproj -c Release -nologo -v q
-mkdir -p 002_CIP/src/bin
-cp -u 001_SYDALIXCIP/bin/Release/net48/*.dll 002_CIP/src/bin/
+mkdir -p CIP/bin
+cp -u SYDALIX.CIP/bin/Release/net48/*.dll CIP/bin/

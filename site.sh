@@ -9,7 +9,7 @@ fcgi="127.0.0.1:${FASTCGI_PORT:-9000}"
 case "${1:-}" in
 start)
     mkdir -p "$run"
-    MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$root/002_CIP/src" \
+    MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$root/CIP" \
         /socket=tcp:"$fcgi" /logfile="$run/fastcgi.log" /printlog >"$run/fastcgi.out" 2>&1 &
     echo $! >"$run/fastcgi.pid"
     cat >"$run/nginx.conf" <<CONF
@@ -27,7 +27,7 @@ http {
     client_max_body_size 10m;
     server {
         listen 127.0.0.1:$port;
-        root $root/002_CIP/src;
+        root $root/CIP;
         location = / { return 302 /Search.aspx; }
         location / {
             include /etc/nginx/fastcgi_params;
