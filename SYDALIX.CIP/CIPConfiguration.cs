@@ -25,7 +25,7 @@ namespace SYDALIX.CIP {
         public const String MANUFACTURER_PROPERTY = "ManufacturerNameField";
         public const String MANUFACTURER_PN_PROPERTY = "ManufacturerPartNumberField";
         public const String PART_TYPE_PROPERTY = "PartTypeField";
-        public const String INCREMENTAL_PN_ENALBED_PROPERTY = "IncrementalPartNumberEnabled";
+        public const String INCREMENTAL_PN_ENABLED_PROPERTY = "IncrementalPartNumberEnabled";
         public const String INCREMENTAL_PN_PREFIX_PROPERTY = "PartNumberPrefix";
         public const String INCREMENTAL_PN_WIDTH_PROPERTY = "PartNumberWidth";
         public const String PN_SORT_DIRECTION_PROPERTY = "PNSortDirection";
@@ -38,7 +38,7 @@ namespace SYDALIX.CIP {
         public const String DEFAULT_PART_TYPE_FIELD = "Part Type";
 
         // The default configuration
-        public const bool DEFAULT_INCREMENTAL_PN_ENALBED = true;
+        public const bool DEFAULT_INCREMENTAL_PN_ENABLED = true;
         public const bool DEFAULT_MANUFACTURER_PART_STATUS_ENABLED = false;
         public const String DEFAULT_PN_PREFIX = "PN";
         public const int DEFAULT_PN_WIDTH = 8;
@@ -97,8 +97,8 @@ namespace SYDALIX.CIP {
                         // A stored value that is not "True" or "False" in any case falls back to the
                         // default instead of throwing. The same applies to the width and to the status
                         // flag below.
-                        if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_ENALBED_PROPERTY, CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED.ToString()), out parsedBool)) {
-                            parsedBool = CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED;
+                        if (!Boolean.TryParse(databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_ENABLED_PROPERTY, CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENABLED.ToString()), out parsedBool)) {
+                            parsedBool = CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENABLED;
                         }
                         _uniqueInstance.IncrementalPNEnabled = parsedBool;
                         _uniqueInstance.PartNumberPrefix = databaseAdapter.GetProperty(CIPConfiguration.INCREMENTAL_PN_PREFIX_PROPERTY, CIPConfiguration.DEFAULT_PN_PREFIX);
@@ -183,7 +183,6 @@ namespace SYDALIX.CIP {
                                 tableField.allowsNull = allowsNull;
                                 tableField.allowsRules = allowsRules;
                                 tableField.isUserEditable = isUserEditable;
-                                tableField.allowsNull = allowsNull;
 
                                 if (isKey) {
                                     keyFieldArray.Add(tableField);
@@ -201,7 +200,7 @@ namespace SYDALIX.CIP {
 
                                 _uniqueInstance._componentTables.Add(componentTable);
                             } else if (type == CIPTableType.Manufacturer) {
-                                ManufacturerTable mfrTable = new SYDALIX.CIP.ManufacturerTable();
+                                ManufacturerTable mfrTable = new ManufacturerTable();
                                 // The table name is only stored for a manufacturer table that uses its
                                 // own table. Otherwise TableName stays unset, and SaveToDatabase then
                                 // writes the fixed ID "ManufacturerInnerTable" in its place.
@@ -216,7 +215,7 @@ namespace SYDALIX.CIP {
                                 // the component manufacturer part table.
                                 _uniqueInstance._manufacturerTable = mfrTable;
                             } else if (type == CIPTableType.ComponentManufacturerPart) {
-                                ComponentManufacturerPartTable compMfrTable = new SYDALIX.CIP.ComponentManufacturerPartTable();
+                                ComponentManufacturerPartTable compMfrTable = new ComponentManufacturerPartTable();
                                 compMfrTable.TableName = tableID;
                                 compMfrTable.Fields.AddRange(tableFieldArray);
                                 _uniqueInstance._componentManufacturerPartTable = compMfrTable;
@@ -265,13 +264,13 @@ namespace SYDALIX.CIP {
                     yOrder = int.MaxValue;
                 }
 
-                String xName = x["ColumnID"].ToString();
+                String xID = x["ColumnID"].ToString();
                 String xDisplayName = x["DisplayName"].ToString();
-                xDisplayName = xDisplayName.Trim() == "" ? xName : xDisplayName;
+                xDisplayName = xDisplayName.Trim() == "" ? xID : xDisplayName;
 
-                String yName = y["ColumnID"].ToString();
+                String yID = y["ColumnID"].ToString();
                 String yDisplayName = y["DisplayName"].ToString();
-                yDisplayName = yDisplayName.Trim() == "" ? yName : yDisplayName;
+                yDisplayName = yDisplayName.Trim() == "" ? yID : yDisplayName;
 
                 int orderCompare = xOrder.CompareTo(yOrder);
                 if (orderCompare == 0) {
@@ -316,7 +315,7 @@ namespace SYDALIX.CIP {
             set { partTypeField = value; }
         }
 
-        [XmlAttribute(AttributeName = CIPConfiguration.INCREMENTAL_PN_ENALBED_PROPERTY)]
+        [XmlAttribute(AttributeName = CIPConfiguration.INCREMENTAL_PN_ENABLED_PROPERTY)]
         public Boolean IncrementalPNEnabled {
             get { return incrementalPNEnabled; }
             set { incrementalPNEnabled = value; }
@@ -400,7 +399,7 @@ namespace SYDALIX.CIP {
         protected String manufacturerNameField = CIPConfiguration.DEFAULT_MANUFACTURER_FIELD;
         protected String manufacturerPartNumberField = CIPConfiguration.DEFAULT_MANUFACTURER_PN_FIELD;
         protected String partTypeField = CIPConfiguration.DEFAULT_PART_TYPE_FIELD;
-        protected bool incrementalPNEnabled = CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENALBED;
+        protected bool incrementalPNEnabled = CIPConfiguration.DEFAULT_INCREMENTAL_PN_ENABLED;
         protected String pnPrefix = CIPConfiguration.DEFAULT_PN_PREFIX;
         protected int pnWidth = CIPConfiguration.DEFAULT_PN_WIDTH;
         protected String importExportSeparator = CIPConfiguration.DEFAULT_IMPORT_EXPORT_SEPARATOR;

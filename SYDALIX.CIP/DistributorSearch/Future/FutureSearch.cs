@@ -81,21 +81,21 @@ namespace SYDALIX.CIP.DistributorSearch.Future
 
         private FutureElectronics.PartLookup GetConfiguredProxy()
         {
-            FutureElectronics.PartLookup partInfo = new FutureElectronics.PartLookup();
+            FutureElectronics.PartLookup proxy = new FutureElectronics.PartLookup();
 
             // Request Authentication.  
             CredentialCache myCredentialCache = new CredentialCache();
             // Credentials are registered for Basic authentication against the proxy's own URL
             // only.
-            myCredentialCache.Add(new Uri(partInfo.Url), "Basic", new NetworkCredential(SYDALIX_USERNAME, SYDALIX_PASSWORD, null));
-            partInfo.Credentials = myCredentialCache;
+            myCredentialCache.Add(new Uri(proxy.Url), "Basic", new NetworkCredential(SYDALIX_USERNAME, SYDALIX_PASSWORD, null));
+            proxy.Credentials = myCredentialCache;
 
-            return partInfo;
+            return proxy;
         }
 
-        public DataTable KeywordSearch(string searchText, int startPostion, int numRecords, bool inStock, bool rohsCompliant, RoHSType rohsType, bool leadFree, out int numberOfMatches, out int numberOfMatchesReturned)
+        public DataTable KeywordSearch(string searchText, int startPosition, int numRecords, bool inStock, bool rohsCompliant, RoHSType rohsType, bool leadFree, out int numberOfMatches, out int numberOfMatchesReturned)
         {
-            FutureElectronics.PartLookup part = GetConfiguredProxy();
+            FutureElectronics.PartLookup proxy = GetConfiguredProxy();
             FutureElectronics.DSPartInfoByKeyword results;
             FutureElectronics.Options options;
             DataTable dataTable;
@@ -105,7 +105,7 @@ namespace SYDALIX.CIP.DistributorSearch.Future
             decimal priceVal = 0.0M;
 
             // Starts with no flags set, so each selected filter below is ORed into an empty set.
-            options = 0;
+            options = FutureElectronics.Options.None;
             if (inStock || leadFree || rohsCompliant)
             {
                 if (inStock)
@@ -131,7 +131,7 @@ namespace SYDALIX.CIP.DistributorSearch.Future
             
             // The service takes the record count before the start position; the order differs from
             // this method's parameters.
-            results = part.KeyWordSearch(searchText, numRecords, startPostion, options);
+            results = proxy.KeyWordSearch(searchText, numRecords, startPosition, options);
 
             numberOfMatchesReturned = results.Part.Count;
             // Assumes the service always returns at least one Result row; the total can be larger
@@ -198,7 +198,7 @@ namespace SYDALIX.CIP.DistributorSearch.Future
 
         public DataTable ManufacturerPartNumberSearch(string manufacturerPartNumber, out int numberOfMatches, out int numberOfMatchesReturned)
         {
-            FutureElectronics.PartLookup part = GetConfiguredProxy();
+            FutureElectronics.PartLookup proxy = GetConfiguredProxy();
             FutureElectronics.DSPartInfoByMfrPartNumber results;
             DataTable dataTable;
             DataRow dataRow;
@@ -206,7 +206,7 @@ namespace SYDALIX.CIP.DistributorSearch.Future
             string currency = "$";
             decimal priceVal = 0.0M;
 
-            results = part.SearchByManufacturerPartNumber(manufacturerPartNumber);
+            results = proxy.SearchByManufacturerPartNumber(manufacturerPartNumber);
 
             numberOfMatchesReturned = results.Part.Count;
             // Like the keyword search, this assumes the service always sends a Result row with the
@@ -265,14 +265,14 @@ namespace SYDALIX.CIP.DistributorSearch.Future
 
         public DistributorFieldValueSet DistributorPartNumberSearch(string distributorPartNumber)
         {
-            FutureElectronics.PartLookup part = GetConfiguredProxy();
+            FutureElectronics.PartLookup proxy = GetConfiguredProxy();
             FutureElectronics.DSPartInfoByDistributorPartNumber searchResult;
             // Stays null when the service finds nothing, so an empty field set is returned instead
             // of an error.
             FutureElectronics.DSPartInfoByDistributorPartNumber.PartRow partRow = null;
             DistributorFieldValueSet fieldValues = new DistributorFieldValueSet();
             
-            searchResult = part.GetPartByByDistributorPartNumber(distributorPartNumber);
+            searchResult = proxy.GetPartByByDistributorPartNumber(distributorPartNumber);
 
             if (searchResult.Part.Count >= 1)
             {
@@ -306,9 +306,8 @@ namespace SYDALIX.CIP.DistributorSearch.Future
                 {
                     foreach (FutureElectronics.DSPartInfoByDistributorPartNumber.AttributeRow attribute in extendedAttributes.GetAttributeRows())
                     {
-                        // Attribute names come from the service. A name that repeats one already
-                        // added meets whatever duplicate handling DistributorFieldValueSet.Add
-                        // has.
+                        // Attribute names come from the service; a name already added makes Add
+                        // throw an ArgumentException.
                         fieldValues.Add(attribute.Name, new DistributorFieldValue(attribute.Name, resultsHelper.GetProductAttributeValue(attribute.Name, partRow), DistributorFieldType.Attribute));
                     }
                 }
@@ -369,8 +368,7 @@ namespace SYDALIX.CIP.DistributorSearch.Future
                 // no match is still added, with an empty field set.
                 if (retryCount < 2)
                 {
-                    // Adding the same part number twice from the input list follows
-                    // SerializableDictionary.Add's rules for duplicate keys.
+                    // A part number listed twice in the input makes Add throw an ArgumentException.
                     results.Add(partNumber, fields);
                 }
 
