@@ -140,8 +140,8 @@ namespace SYDALIX.CIP
                     OdbcCommand noCountCmd = new OdbcCommand( "SET NOCOUNT ON;", conn );
                     noCountCmd.ExecuteNonQuery();
 
-                    OdbcCommand arithAtCmd = new OdbcCommand( "SET ARITHABORT ON;", conn );
-                    arithAtCmd.ExecuteNonQuery();
+                    OdbcCommand arithAbortCmd = new OdbcCommand( "SET ARITHABORT ON;", conn );
+                    arithAbortCmd.ExecuteNonQuery();
 
                     // Set the audit user
                     if ( HttpContext.Current != null )
@@ -422,11 +422,11 @@ namespace SYDALIX.CIP
         /// Generic table update function.
         /// </summary>
         /// <param name="tableID">The name of the table to update.</param>
-        /// <param name="updateFiledIDs">A list of the names of the fields to update.</param>
+        /// <param name="updateFieldIDs">A list of the names of the fields to update.</param>
         /// <param name="values">The values to update.)</param>
-        /// <param name="whereFiledIDs">A list of the where field names.</param>
+        /// <param name="whereFieldIDs">A list of the where field names.</param>
         /// <param name="parameters">The where clause parameters.</param>
-        private void UpdateTable( string tableID, List<string> updateFiledIDs, List<object> values, List<string> whereFieldIDs, List<object> parameters )
+        private void UpdateTable( string tableID, List<string> updateFieldIDs, List<object> values, List<string> whereFieldIDs, List<object> parameters )
         {
             String cmdTemplate = "";
             String wherePortion = " WHERE ";
@@ -445,13 +445,13 @@ namespace SYDALIX.CIP
             }
 
             //This exception is unlikely to ever be thrown, an externally exposed function SaveTemporaryPart would require this funciton to throw it
-            if ( updateFiledIDs == null )
+            if ( updateFieldIDs == null )
             {
                 throw new ArgumentNullException( "fieldIDs", "Argument fieldIDs can not be null." );
             }
 
             //This exception is unlikely to ever be thrown, an externally exposed function SaveTemporaryPart would require this funciton to throw it
-            if ( updateFiledIDs.Count <= 0 )
+            if ( updateFieldIDs.Count <= 0 )
             {
                 throw new ArgumentException( "Argument fieldIDs can not be empty.", "fieldIDs" );
             }
@@ -469,7 +469,7 @@ namespace SYDALIX.CIP
             }
 
             //This exception is unlikely to ever be thrown, externally exposed function SaveTemporaryPartData should always pass proper length arrays
-            if ( updateFiledIDs.Count != values.Count )
+            if ( updateFieldIDs.Count != values.Count )
             {
                 throw new ArgumentException( "Number of updateFieldIDs and values must match" );
             }
@@ -497,7 +497,7 @@ namespace SYDALIX.CIP
             //The "?" tokens are where the parameter values will eventually be filled in.
             cmdTemplate = "UPDATE [" + tableID + "] SET ";
 
-            for ( int i = 0; i < updateFiledIDs.Count; i++ )
+            for ( int i = 0; i < updateFieldIDs.Count; i++ )
             {
                 //Add "," for the next parameter-value pair.
                 if ( i > 0 )
@@ -505,7 +505,7 @@ namespace SYDALIX.CIP
                     cmdTemplate += ", ";
                 }
 
-                cmdTemplate += "[" + updateFiledIDs[i] + "] = ?";
+                cmdTemplate += "[" + updateFieldIDs[i] + "] = ?";
             }
 
             if ( whereFieldIDs != null && whereFieldIDs.Count > 0 )
@@ -537,9 +537,9 @@ namespace SYDALIX.CIP
             //--END COMMAND BUILDER
 
             //--BEGIN PARAMETER FILLER
-            for ( int i = 0; i < updateFiledIDs.Count && i < values.Count; i++ )
+            for ( int i = 0; i < updateFieldIDs.Count && i < values.Count; i++ )
             {
-                cmd.Parameters.AddWithValue( "U_" + updateFiledIDs[i], values[i] );
+                cmd.Parameters.AddWithValue( "U_" + updateFieldIDs[i], values[i] );
             }
 
             if ( whereFieldIDs != null && parameters != null )
@@ -1218,8 +1218,6 @@ namespace SYDALIX.CIP
 
             cmdText = "";
 
-            int i;
-
             foreach ( ComponentTable table in tables )
             {
                 string column;
@@ -1365,7 +1363,7 @@ namespace SYDALIX.CIP
             cmdText += String.Format(" ORDER BY {0};", QuoteOrderByList( order ) );
 
             cmd = new OdbcCommand( cmdText );
-            for ( i = 0; i < parameterValues.Count; i++ )
+            for ( int i = 0; i < parameterValues.Count; i++ )
             {
                 cmd.Parameters.AddWithValue( parameterValues[ i ].Text, parameterValues[ i ].Value );
             }
@@ -1385,7 +1383,7 @@ namespace SYDALIX.CIP
         {
             SearchQuery loadedSearch = null;
             bool global = false;
-            string logicText;
+            string searchQueryString;
             string query;
             OdbcCommand cmd;
             OdbcDataReader reader = null;
@@ -1403,11 +1401,11 @@ namespace SYDALIX.CIP
                 while ( reader.Read() )
                 {
                     Boolean.TryParse( reader[ "Global" ].ToString(), out global );
-                    logicText = reader[ "SearchQuery" ].ToString();
+                    searchQueryString = reader[ "SearchQuery" ].ToString();
 
                     try
                     {
-                        loadedSearch = SearchQuery.XmlDeserialize( logicText );
+                        loadedSearch = SearchQuery.XmlDeserialize( searchQueryString );
                     }
                     catch ( InvalidOperationException ) { }
                 }
@@ -1608,7 +1606,7 @@ namespace SYDALIX.CIP
 
             if ( Global.Configuration.ManufacturerTable.UsesTable )
             {
-                ManufacturerTable table = Global.Configuration.ManufacturerTable;
+                ManufacturerTable manufacturerTable = Global.Configuration.ManufacturerTable;
 
                 String manPart = "";
                 String manPartSelect = "SELECT p.[{0}]{1} FROM [dbo].[" + Global.Configuration.ComponentManufacturerPartTable.TableName + 
@@ -1620,7 +1618,7 @@ namespace SYDALIX.CIP
                 {
                     if ( field.Type == SearchFieldType.Manufacturer )
                     {
-                        if ( table.Fields.HasField( field.ID, field.Name ) )
+                        if ( manufacturerTable.Fields.HasField( field.ID, field.Name ) )
                         {
                             fieldList += ", m.[" + field.ID + "] AS [" + field.Name + "] ";
                             additionalFields = true;
@@ -1636,7 +1634,7 @@ namespace SYDALIX.CIP
                     }
                 }
 
-                foreach ( ComponentTable table2 in Global.Configuration.ComponentTables )
+                foreach ( ComponentTable componentTable in Global.Configuration.ComponentTables )
                 {
                     if ( manPart != "" )
                     {
@@ -1644,7 +1642,7 @@ namespace SYDALIX.CIP
                     }
                     manPart += "SELECT [" + Global.Configuration.ComponentPartNumberField + "], [RowID] ";
 
-                    manPart += "FROM [" + table2.id + "] ";
+                    manPart += "FROM [" + componentTable.id + "] ";
                 }
 
                 manufacturerCmdText = string.Format( manPartSelect, Global.Configuration.ComponentPartNumberField, fieldList, manPart, partNumberArray, Global.Configuration.ManufacturerNameField, Global.Configuration.ManufacturerPartNumberField );
@@ -1756,41 +1754,33 @@ namespace SYDALIX.CIP
 
         public DataTable GetAllBuildRules()
         {
-            DataTable dataTable = new DataTable();
+            List<string> selectFieldIDs = new List<string>();
 
-            List<string> whereFieldIDs = new List<string>();
+            selectFieldIDs.Add( "ID" );
+            selectFieldIDs.Add( "Table" );
+            selectFieldIDs.Add( "Field" );
+            selectFieldIDs.Add( "Rule" );
+            selectFieldIDs.Add( "BlockDelimiter" );
 
-            whereFieldIDs.Add( "ID" );
-            whereFieldIDs.Add( "Table" );
-            whereFieldIDs.Add( "Field" );
-            whereFieldIDs.Add( "Rule" );
-            whereFieldIDs.Add( "BlockDelimiter" );
-
-            dataTable = SelectFromTable( "BuildRules", whereFieldIDs, null, null );
-            
-            return dataTable;
+            return SelectFromTable( "BuildRules", selectFieldIDs, null, null );
         }
 
         public DataTable GetBuildRulesForTable( string table )
         {
-            DataTable dataTable = new DataTable();
-
+            List<string> selectFieldIDs = new List<string>();
             List<string> whereFieldIDs = new List<string>();
-            List<string> whereFieldIDs1 = new List<string>();
             List<object> parameterValues = new List<object>();
 
-            whereFieldIDs.Add( "ID" );
-            whereFieldIDs.Add( "Table" );
-            whereFieldIDs.Add( "Field" );
-            whereFieldIDs.Add( "Rule" );
-            whereFieldIDs.Add( "BlockDelimiter" );
+            selectFieldIDs.Add( "ID" );
+            selectFieldIDs.Add( "Table" );
+            selectFieldIDs.Add( "Field" );
+            selectFieldIDs.Add( "Rule" );
+            selectFieldIDs.Add( "BlockDelimiter" );
 
-            whereFieldIDs1.Add( "Table" );
+            whereFieldIDs.Add( "Table" );
             parameterValues.Add( table );
 
-            dataTable = SelectFromTable( "BuildRules", whereFieldIDs, whereFieldIDs1, parameterValues );
-
-            return dataTable;
+            return SelectFromTable( "BuildRules", selectFieldIDs, whereFieldIDs, parameterValues );
         }
 
         public void CreateBuildRule( string componentCategory, string field, string rule, string blockDelimiter )
@@ -1941,10 +1931,10 @@ namespace SYDALIX.CIP
         public string GetNewTemporaryPartNumber()
         {
             //Generate Temp Prefix
-            string partPrefix = GetLastTemporaryPartNumber();
+            string lastPartNumber = GetLastTemporaryPartNumber();
             string newTempPartNumber;
 
-            Match value = Regex.Match( partPrefix, @"^(.*[^\d])?(\d+)?$" );
+            Match value = Regex.Match( lastPartNumber, @"^(.*[^\d])?(\d+)?$" );
 
             string prefix = value.Groups[ 1 ].Value;
 
@@ -2040,32 +2030,32 @@ namespace SYDALIX.CIP
             
             for ( int i = 0; i < Global.Configuration.ComponentTables.Count; i++ )
             {
-                ComponentTable table1 = Global.Configuration.ComponentTables[i];
+                ComponentTable componentTable = Global.Configuration.ComponentTables[i];
                 
                 if ( i > 0 )
                 {
                     cmdText += " UNION ";
                 }
 
-                cmdText += "SELECT '" + table1.name + "' AS [Table], tmp" 
+                cmdText += "SELECT '" + componentTable.name + "' AS [Table], tmp" 
                     + i + ".[TMPPRTNO] AS [" + Global.Configuration.ComponentPartNumberField 
                     + "], tmp" + i + ".[RELPRTNO] AS [Assigned " 
                     + Global.Configuration.ComponentPartNumberField + "], tmp"
                     + i + ".[CREATETIME] AS [Creation Time], tmp" + i + ".[USERNAME] AS [Username] FROM [" 
-                    + table1.id + "] INNER JOIN [TMPPRTS] tmp" + i
-                    + " ON [" + table1.id + "].[" + Global.Configuration.ComponentPartNumberField
+                    + componentTable.id + "] INNER JOIN [TMPPRTS] tmp" + i
+                    + " ON [" + componentTable.id + "].[" + Global.Configuration.ComponentPartNumberField
                     + "] = tmp" + i + ".[TMPPRTNO] WHERE tmp" + i + ".[RELPRTNO] IS NULL ";
 
                 if ( getAll )
                 {
                     cmdText += " UNION SELECT '"
-                    + table1.name + "' AS [Table], tmp"
+                    + componentTable.name + "' AS [Table], tmp"
                     + i + ".[TMPPRTNO] AS [" + Global.Configuration.ComponentPartNumberField
                     + "], tmp" + i + ".[RELPRTNO] AS [Assigned "
                     + Global.Configuration.ComponentPartNumberField + "], tmp"
                     + i + ".[CREATETIME] AS [Creation Time], tmp" + i + ".[USERNAME] AS [Username] FROM ["
-                    + table1.id + "] INNER JOIN [TMPPRTS] tmp" + i
-                    + " ON [" + table1.id + "].[" + Global.Configuration.ComponentPartNumberField
+                    + componentTable.id + "] INNER JOIN [TMPPRTS] tmp" + i
+                    + " ON [" + componentTable.id + "].[" + Global.Configuration.ComponentPartNumberField
                     + "] = tmp" + i + ".[RELPRTNO] WHERE tmp" + i + ".[RELPRTNO] IS NOT NULL ";
                 }
             }
@@ -2112,7 +2102,7 @@ namespace SYDALIX.CIP
 
                     cmdTemplate = "INSERT INTO [{0}] ( {1} ) SELECT {2} FROM [{0}] WHERE {3};";
 
-                    List< System.Collections.Generic.Dictionary< string, string > > manufacturers;
+                    List< Dictionary< string, string > > manufacturers;
                     String mfr;
                     String mfrPN;
 
@@ -2148,7 +2138,7 @@ namespace SYDALIX.CIP
                         {
                             manufacturers = GetManufacturerPartsForComponentPart( partNumber );
 
-                            foreach ( System.Collections.Generic.Dictionary< string, string > dictionary in manufacturers )
+                            foreach ( Dictionary< string, string > dictionary in manufacturers )
                             {
                                 mfr = dictionary[ Global.Configuration.ManufacturerNameField ];
                                 mfrPN = dictionary[ Global.Configuration.ManufacturerPartNumberField ];
@@ -2505,9 +2495,9 @@ namespace SYDALIX.CIP
         /// </summary>
         /// <param name="table"></param>
         /// <param name="symbolField"></param>
-        /// <param name="defaulSymbol"></param>
+        /// <param name="defaultSymbol"></param>
         /// <returns>Gets the unique symbols from a component table.</returns>
-        public DataTable SelectUniqueSymbolsFromTable( string table, string symbolField, string defaulSymbol )
+        public DataTable SelectUniqueSymbolsFromTable( string table, string symbolField, string defaultSymbol )
         {
             string query = "";
             DataTable result = new DataTable();
@@ -2515,7 +2505,7 @@ namespace SYDALIX.CIP
             OdbcDataReader reader = null;
 
             query = "SELECT DISTINCT [" + symbolField + "] FROM [" + table + "] WHERE [" + symbolField + "] IS NOT NULL AND LTRIM( [" + symbolField + "] ) <> '' " +
-                "UNION SELECT '" + ( defaulSymbol == null ? null : defaulSymbol.Replace( "'", "''" ) ) + "'" +
+                "UNION SELECT '" + ( defaultSymbol == null ? null : defaultSymbol.Replace( "'", "''" ) ) + "'" +
                 "FROM [" + table + "];";
 
             cmd = new OdbcCommand( query );
@@ -2531,9 +2521,9 @@ namespace SYDALIX.CIP
         /// </summary>
         /// <param name="table"></param>
         /// <param name="footprintField"></param>
-        /// <param name="defaulFootprint"></param>
+        /// <param name="defaultFootprint"></param>
         /// <returns></returns>
-        public DataTable SelectUniqueFootprintsFromTable( string table, string footprintField, string defaulFootprint )
+        public DataTable SelectUniqueFootprintsFromTable( string table, string footprintField, string defaultFootprint )
         {
             string query = "";
             DataTable result = new DataTable();
@@ -2541,7 +2531,7 @@ namespace SYDALIX.CIP
             OdbcDataReader reader = null;
 
             query = "SELECT DISTINCT [" + footprintField + "] FROM [" + table + "] WHERE [" + footprintField + "] IS NOT NULL AND LTRIM( [" + footprintField + "] ) <> '' " +
-                "UNION SELECT '" + ( defaulFootprint == null ? null : defaulFootprint.Replace( "'", "''" ) ) + "'" +
+                "UNION SELECT '" + ( defaultFootprint == null ? null : defaultFootprint.Replace( "'", "''" ) ) + "'" +
                 "FROM [" + table + "];";
 
             cmd = new OdbcCommand( query );
@@ -2558,12 +2548,12 @@ namespace SYDALIX.CIP
         /// <returns>The new part number.</returns>
         public string GetNewPartNumber()
         {
-            string partPrefix = GetLastPartNumber();
+            string lastPartNumber = GetLastPartNumber();
             string newPartNumber;
 
             string regEx = string.Format( @"^({0})(\d{{{1}}})$", Regex.Escape( Global.Configuration.PartNumberPrefix ), Global.Configuration.PartNumberWidth );
 
-            Match value = Regex.Match( partPrefix, regEx, RegexOptions.IgnoreCase );
+            Match value = Regex.Match( lastPartNumber, regEx, RegexOptions.IgnoreCase );
 
             string prefix = value.Groups[ 1 ].Value;
 
@@ -2597,14 +2587,14 @@ namespace SYDALIX.CIP
         {
             string cmdText = "";
             string part_number = "";
-            string newPartNumber = "";
+            string lastPartNumber = "";
             String regExp;
             Regex exp;
 
             OdbcCommand cmd = null;
             OdbcDataReader reader = null;
 
-            newPartNumber = Global.Configuration.PartNumberPrefix + ( 0 ).ToString().PadLeft( Global.Configuration.PartNumberWidth, '0' );
+            lastPartNumber = Global.Configuration.PartNumberPrefix + ( 0 ).ToString().PadLeft( Global.Configuration.PartNumberWidth, '0' );
 
             for ( int i = 0; i < Global.Configuration.ComponentTables.Count; i++ )
             {
@@ -2631,9 +2621,9 @@ namespace SYDALIX.CIP
                     {
                         part_number = reader[ Global.Configuration.ComponentPartNumberField ].ToString();
 
-                        if ( exp.IsMatch( part_number ) && ( ( part_number.CompareTo( newPartNumber ) ) > 0 ) )
+                        if ( exp.IsMatch( part_number ) && part_number.CompareTo( lastPartNumber ) > 0 )
                         {
-                            newPartNumber = part_number;
+                            lastPartNumber = part_number;
                         }
                     }
                 }
@@ -2646,7 +2636,7 @@ namespace SYDALIX.CIP
                 }
             }
 
-            return newPartNumber;
+            return lastPartNumber;
         }
         #endregion
 
@@ -2812,7 +2802,7 @@ namespace SYDALIX.CIP
             DeleteFromTable( table, whereFields, whereValues );
         }
 
-        public bool DoesManufactuerPartExist( string manufacturer, string manufacturerPartNumber )
+        public bool DoesManufacturerPartExist( string manufacturer, string manufacturerPartNumber )
         {
             bool exists = false;
             DataTable table = null;
@@ -2887,7 +2877,7 @@ namespace SYDALIX.CIP
                 }
                 else if ( Global.Configuration.ManufacturerPartStatusField.Type == SearchFieldType.ComponentManufacturer )
                 {
-                    table = GetComponentManufactuerPartData( componentPN, mfr, mfrPN );
+                    table = GetComponentManufacturerPartData( componentPN, mfr, mfrPN );
                 }
                 else
                 {
@@ -2917,9 +2907,9 @@ namespace SYDALIX.CIP
         /// <param name="componentPN">The component part from which you wish to delete all its manufacturer associations.</param>
         private void DeleteAllManufacturerPartsFromComponentPart( string componentPN )
         {
-            List<System.Collections.Generic.Dictionary<string, string>> mfrs = GetManufacturerPartsForComponentPart( componentPN );
+            List<Dictionary<string, string>> mfrs = GetManufacturerPartsForComponentPart( componentPN );
 
-            foreach ( System.Collections.Generic.Dictionary<string, string> dict in mfrs )
+            foreach ( Dictionary<string, string> dict in mfrs )
             {
                 string mfr = dict[ Global.Configuration.ManufacturerNameField ];
                 string mfrPN = dict[ Global.Configuration.ManufacturerPartNumberField ];
@@ -2933,10 +2923,8 @@ namespace SYDALIX.CIP
         /// </summary>
         /// <param name="manufacturerPN">The manufacturer part to search for.</param>
         /// <returns>Returns a list of all component parts that have a given manufacturer part assigned</returns>
-        public List<String> GetComponentPartsWtihManufacturerPart( string manufacturer, string manufacturerPN )
+        public List<String> GetComponentPartsWithManufacturerPart( string manufacturer, string manufacturerPN )
         {
-            string cmdText;
-
             string queryPartsWithManufacturerPart;
             string components = "";
             List<String> parts;
@@ -2973,8 +2961,7 @@ namespace SYDALIX.CIP
 
             queryPartsWithManufacturerPart = string.Format( queryPartsWithManufacturerPart, Global.Configuration.ComponentPartNumberField, components, Global.Configuration.ManufacturerNameField, Global.Configuration.ManufacturerPartNumberField );
 
-            cmdText = queryPartsWithManufacturerPart;
-            cmd = new OdbcCommand( cmdText );
+            cmd = new OdbcCommand( queryPartsWithManufacturerPart );
             cmd.Parameters.AddWithValue( Global.Configuration.ManufacturerNameField, manufacturer );
             cmd.Parameters.AddWithValue( Global.Configuration.ManufacturerPartNumberField, manufacturerPN );
             
@@ -2996,17 +2983,12 @@ namespace SYDALIX.CIP
         /// <returns>A data table containing the table name and part number of all parts with a given manufacturer part associated.</returns>
         public DataTable GetComponentPartAndCategoriesWithManufacturerPart( string manufacturer, string manufacturerPN )
         {
-            string cmdText;
-
             string queryPartsWithManufacturerPart;
             string components = "";
             DataTable table = new DataTable();
-            List<String> parts;
 
             OdbcCommand cmd = null;
             OdbcDataReader reader = null;
-
-            parts = new List<String>();
 
             queryPartsWithManufacturerPart = "SELECT p.[Category], p.[{0}] AS [" +
                 Global.Configuration.ComponentPartNumberField +
@@ -3037,8 +3019,7 @@ namespace SYDALIX.CIP
 
             queryPartsWithManufacturerPart = string.Format( queryPartsWithManufacturerPart, Global.Configuration.ComponentPartNumberField, components, Global.Configuration.ManufacturerNameField, Global.Configuration.ManufacturerPartNumberField );
 
-            cmdText = queryPartsWithManufacturerPart;
-            cmd = new OdbcCommand( cmdText );
+            cmd = new OdbcCommand( queryPartsWithManufacturerPart );
             cmd.Parameters.AddWithValue( Global.Configuration.ManufacturerNameField, manufacturer );
             cmd.Parameters.AddWithValue( Global.Configuration.ManufacturerPartNumberField, manufacturerPN );
 
@@ -3064,21 +3045,19 @@ namespace SYDALIX.CIP
         /// </summary>
         /// <param name="componentPN">The component part for which you wish to retrieve all the manufactuer parts.</param>
         /// <returns>A list of all manufactuer parts that are assigned to a given component part.</returns>
-        public List<System.Collections.Generic.Dictionary<string, string>> GetManufacturerPartsForComponentPart( string componentPN )
+        public List<Dictionary<string, string>> GetManufacturerPartsForComponentPart( string componentPN )
         {
-            string cmdText;
-
-            string queryPartsWithManufacturerPart;
+            string queryManufacturerPartsForComponentPart;
             string components = "";
-            List<System.Collections.Generic.Dictionary<string, string>> mfrs;
+            List<Dictionary<string, string>> mfrs;
 
             OdbcCommand cmd = null;
             OdbcDataReader reader = null;
 
-            mfrs = new List<System.Collections.Generic.Dictionary<string, string>>();
-            System.Collections.Generic.Dictionary<string, string> mfr;
+            mfrs = new List<Dictionary<string, string>>();
+            Dictionary<string, string> mfr;
 
-            queryPartsWithManufacturerPart = "SELECT m.[{0}], m.[{1}] FROM [dbo].[" +
+            queryManufacturerPartsForComponentPart = "SELECT m.[{0}], m.[{1}] FROM [dbo].[" +
                 Global.Configuration.ComponentManufacturerPartTable.TableName + "] c" +
                 " INNER JOIN [dbo].[" +
                 Global.Configuration.ManufacturerTable.TableName +
@@ -3103,19 +3082,18 @@ namespace SYDALIX.CIP
                     "FROM [" + Global.Configuration.ComponentTables[ i ].id + "] ";
             }
 
-            queryPartsWithManufacturerPart = 
-                String.Format( queryPartsWithManufacturerPart, Global.Configuration.ManufacturerNameField, 
+            queryManufacturerPartsForComponentPart = 
+                String.Format( queryManufacturerPartsForComponentPart, Global.Configuration.ManufacturerNameField, 
                 Global.Configuration.ManufacturerPartNumberField, components, 
                 Global.Configuration.ComponentPartNumberField );
 
-            cmdText = queryPartsWithManufacturerPart;
-            cmd = new OdbcCommand( cmdText );
+            cmd = new OdbcCommand( queryManufacturerPartsForComponentPart );
             cmd.Parameters.AddWithValue( Global.Configuration.ComponentPartNumberField, componentPN );
 
             reader = ExecuteReader( cmd );
             while ( reader.Read() )
             {
-                mfr = new System.Collections.Generic.Dictionary<string, string>();
+                mfr = new Dictionary<string, string>();
 
                 mfr.Add( Global.Configuration.ManufacturerNameField, reader[ Global.Configuration.ManufacturerNameField ].ToString() );
                 mfr.Add( Global.Configuration.ManufacturerPartNumberField, reader[ Global.Configuration.ManufacturerPartNumberField ].ToString() );
@@ -3138,11 +3116,11 @@ namespace SYDALIX.CIP
             bool exists = false;
             string componentRowId = "";
             string manufacturerRowId = "";
-            List<System.Collections.Generic.Dictionary<string, string>> existingMfrs;
+            List<Dictionary<string, string>> existingMfrs;
             
             existingMfrs = GetManufacturerPartsForComponentPart( componentPN );
 
-            foreach ( System.Collections.Generic.Dictionary<string, string> dict in existingMfrs )
+            foreach ( Dictionary<string, string> dict in existingMfrs )
             {
                 if ( dict[ Global.Configuration.ManufacturerNameField ].Equals( manufacturer, StringComparison.CurrentCultureIgnoreCase )
                     && dict[ Global.Configuration.ManufacturerPartNumberField ].Equals( manufacturerPN, StringComparison.CurrentCultureIgnoreCase ) )
@@ -3211,13 +3189,13 @@ namespace SYDALIX.CIP
 
                 cmd = new OdbcCommand( cmdText );
                 cmd.Parameters.AddWithValue( "PartGUID", componentRowId );
-                cmd.Parameters.AddWithValue( "ManufactuerGUID", manufacturerRowId );
+                cmd.Parameters.AddWithValue( "ManufacturerGUID", manufacturerRowId );
 
                 ExecuteNonQuery( cmd );
             }
 
             //If non of the components that were linked had this manufacturer part use this function to delete it.
-            List<string> components = GetComponentPartsWtihManufacturerPart( manufacturer, manufacturerPN );
+            List<string> components = GetComponentPartsWithManufacturerPart( manufacturer, manufacturerPN );
             if ( components.Count <= 0 )
             {
                 DeleteManufacturerPart( manufacturer, manufacturerPN );
@@ -3230,7 +3208,7 @@ namespace SYDALIX.CIP
         /// </summary>
         /// <param name="componentPN">The component part.</param>
         /// <param name="manufacturerRowID">The manufacturer part.</param>
-        public DataTable GetComponentManufactuerPartData( string componentPN, string manufacturer, string manufacturerPN )
+        public DataTable GetComponentManufacturerPartData( string componentPN, string manufacturer, string manufacturerPN )
         {
             List<string> whereFields = new List<string>();
             List<object> whereValues = new List<object>();
@@ -3296,8 +3274,8 @@ namespace SYDALIX.CIP
         {
             int currentIndex = -1;
             int newIndex;
-            List<System.Collections.Generic.Dictionary<string, string>> existingMfrs = GetManufacturerPartsForComponentPart( componentPN );
-            List<System.Collections.Generic.Dictionary<string, string>> newArray = new List<System.Collections.Generic.Dictionary<string, string>>();
+            List<Dictionary<string, string>> existingMfrs = GetManufacturerPartsForComponentPart( componentPN );
+            List<Dictionary<string, string>> newArray = new List<Dictionary<string, string>>();
 
             if ( amount != 0 )
             {
@@ -3608,8 +3586,8 @@ namespace SYDALIX.CIP
             List<string> whereFieldIDs;
             List<string> updateFieldIDs;
             List<object> parameterValues;
-            List<object> updateParameterValues;
-            List<string> searchCPN;
+            List<object> whereParameterValues;
+            List<string> distributorPartNumbers;
             List<ManufacturerFieldMapping> syncToColumns;
             DataTable dt;
             ManufacturerFieldMapping dpnToColumn;
@@ -3663,13 +3641,12 @@ namespace SYDALIX.CIP
 
                     if ( dpnToColumn != null && syncToColumns.Count > 0 )
                     {
-                        searchCPN = new List<string>();
                         table = Global.Configuration.ManufacturerTable.TableName;
                         whereFieldIDs.Add( dpnToColumn.CISField );
 
                         dt = SelectFromTable( table, whereFieldIDs, null, null, true );
 
-                        searchCPN = new List<string>();
+                        distributorPartNumbers = new List<string>();
 
                         // Populate the distinct list of parts to search
                         foreach ( DataRow row in dt.Rows )
@@ -3678,22 +3655,22 @@ namespace SYDALIX.CIP
                             {
                                 String number = row[ dpnToColumn.CISField ].ToString();
 
-                                if ( ! searchCPN.Contains( number ) )
+                                if ( ! distributorPartNumbers.Contains( number ) )
                                 {
-                                    searchCPN.Add( number );
+                                    distributorPartNumbers.Add( number );
                                 }
                             }
                         }
 
-                        if ( searchCPN.Count > 0 )
+                        if ( distributorPartNumbers.Count > 0 )
                         {
                             count = 0;
                             // Search the distributor for the needed parts
-                            distributorData = distributor.DistributorPartNumberSearch( searchCPN );
+                            distributorData = distributor.DistributorPartNumberSearch( distributorPartNumbers );
                             updTime = DateTime.Now;
 
                             // Itterate the results
-                            foreach ( String cpn in searchCPN )
+                            foreach ( String distributorPartNumber in distributorPartNumbers )
                             {
                                 // If user cancel is pressed
                                 if ( Global.dbAdapter.GetProperty( "DistributorSyncCancel", "false" ) == "true" )
@@ -3703,34 +3680,34 @@ namespace SYDALIX.CIP
                                 }
 
                                 if ( count % 5 == 0 ) {
-                                    Global.dbAdapter.SetProperty( "DistributorSyncProgress", String.Format( "Syncing {0} Parts ({1} of {2})", distributor.Configuration.Name, count, searchCPN.Count ) );
+                                    Global.dbAdapter.SetProperty( "DistributorSyncProgress", String.Format( "Syncing {0} Parts ({1} of {2})", distributor.Configuration.Name, count, distributorPartNumbers.Count ) );
                                 }
 
                                 count++;
 
                                 DistributorFieldValueSet row = null;
 
-                                if ( distributorData.ContainsKey( cpn ) )
+                                if ( distributorData.ContainsKey( distributorPartNumber ) )
                                 {
-                                    row = distributorData[ cpn ];
+                                    row = distributorData[ distributorPartNumber ];
                                 }
 
                                 if ( row != null && row.Count > 0 )
                                 {
                                     // foreach found
-                                    updateParameterValues = new List<object>();
+                                    whereParameterValues = new List<object>();
                                     parameterValues = new List<object>();
 
-                                    // Append the cpn to the updateparamter list to use in the where clause
-                                    updateParameterValues.Add( cpn );
+                                    // Append the distributor part number to the where clause parameters
+                                    whereParameterValues.Add( distributorPartNumber );
 
                                     // Build a list of updates
-                                    foreach ( ManufacturerFieldMapping s in syncToColumns )
+                                    foreach ( ManufacturerFieldMapping mapping in syncToColumns )
                                     {
-                                        DistributorFieldValue v = distributor.ResultsHelper.GetProductAttributeValue( s.DistributorField[ 0 ], row );
-                                        if ( v != null )
+                                        DistributorFieldValue value = distributor.ResultsHelper.GetProductAttributeValue( mapping.DistributorField[ 0 ], row );
+                                        if ( value != null )
                                         {
-                                            parameterValues.Add( v.Value );
+                                            parameterValues.Add( value.Value );
                                         }
                                         else
                                         {
@@ -3745,7 +3722,7 @@ namespace SYDALIX.CIP
                                     }
 
                                     // Call update functions
-                                    UpdateTable( table, updateFieldIDs, parameterValues, whereFieldIDs, updateParameterValues );
+                                    UpdateTable( table, updateFieldIDs, parameterValues, whereFieldIDs, whereParameterValues );
                                 }
                             }
                         }

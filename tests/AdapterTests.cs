@@ -343,7 +343,7 @@ namespace Tests
             db.AddManufacturerPartToComponentPart(pn, mfr, Mfr("C1", "Active"), null, null);
             db.DeleteComponentPart(pn, "CAPS");
             Assert.False(db.DoesComponentPartExist(pn));
-            Assert.False(db.DoesManufactuerPartExist(mfr, "C1"));
+            Assert.False(db.DoesManufacturerPartExist(mfr, "C1"));
         }
 
         [Fact]
@@ -389,9 +389,9 @@ namespace Tests
         public void ManufacturerPartCreateUpdateGetAndStatus()
         {
             string pn = Part("Resistors", "M");
-            Assert.False(db.DoesManufactuerPartExist(mfr, "M1"));
+            Assert.False(db.DoesManufacturerPartExist(mfr, "M1"));
             db.CreateManufacturerPart(F("Manufacturer", "Manufacturer PN", "Description", "Status"), V(mfr, "M1", "made", "Obsolete"));
-            Assert.True(db.DoesManufactuerPartExist(mfr, "M1"));
+            Assert.True(db.DoesManufacturerPartExist(mfr, "M1"));
             db.UpdateManufacturerPart(mfr, "M1", F("Description"), V("changed"));
             DataRow row = db.GetManufacturerPart(mfr, "M1").Rows[0];
             Assert.Equal(new object[] { "changed", "Obsolete" }, new[] { row["Description"], row["Status"] });
@@ -423,11 +423,11 @@ namespace Tests
             db.AddManufacturerPartToComponentPart(pn, mfr, "a3", null, null);
             db.AddManufacturerPartToComponentPart(other, mfr, "A2", null, null);
             Assert.Equal(new[] { "A1", "A2", "A3" }, MfrPNs(pn));
-            Assert.Equal("first", db.GetComponentManufactuerPartData(pn, mfr, "A1").Rows[0]["Notes"]);
-            Assert.Equal(2, Convert.ToInt32(db.GetComponentManufactuerPartData(pn, mfr, "A3").Rows[0]["Order"]));
+            Assert.Equal("first", db.GetComponentManufacturerPartData(pn, mfr, "A1").Rows[0]["Notes"]);
+            Assert.Equal(2, Convert.ToInt32(db.GetComponentManufacturerPartData(pn, mfr, "A3").Rows[0]["Order"]));
 
             db.UpdateComponentManufacturerPartData(pn, mfr, "A1", F("Notes", "Order"), V("updated", "x"));
-            DataRow data = db.GetComponentManufactuerPartData(pn, mfr, "A1").Rows[0];
+            DataRow data = db.GetComponentManufacturerPartData(pn, mfr, "A1").Rows[0];
             Assert.Equal(new object[] { "updated", 0 }, new[] { data["Notes"], data["Order"] });
 
             db.ChangeComponentManufacturerOrder(pn, mfr, "A3", -1);
@@ -435,14 +435,14 @@ namespace Tests
             db.ChangeComponentManufacturerOrder(pn, mfr, "A1", 5);
             Assert.Equal(new[] { "A3", "A2", "A1" }, MfrPNs(pn));
 
-            Assert.Equal(new[] { other, pn }.OrderBy(s => s), db.GetComponentPartsWtihManufacturerPart(mfr, "A2"));
+            Assert.Equal(new[] { other, pn }.OrderBy(s => s), db.GetComponentPartsWithManufacturerPart(mfr, "A2"));
             DataTable categories = db.GetComponentPartAndCategoriesWithManufacturerPart(mfr, "A2");
             Assert.Equal(new[] { other + " CAPS", pn + " Resistors" }.OrderBy(s => s), categories.Rows.Cast<DataRow>().Select(r => r["PART_NUMBER"] + " " + r["Category"]));
 
             db.DeleteManufacturerPartFromComponentPart(pn, mfr, "A2");
-            Assert.True(db.DoesManufactuerPartExist(mfr, "A2"));
+            Assert.True(db.DoesManufacturerPartExist(mfr, "A2"));
             db.DeleteManufacturerPartFromComponentPart(pn, mfr, "A1");
-            Assert.False(db.DoesManufactuerPartExist(mfr, "A1"));
+            Assert.False(db.DoesManufacturerPartExist(mfr, "A1"));
             Assert.Equal(new[] { "A3" }, MfrPNs(pn));
         }
 
@@ -469,7 +469,7 @@ namespace Tests
             string open = Db.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST");
             db.GetComponentPartHistory(pn);
             db.GetManufacturerPartHistory(mfr, "H2");
-            db.GetComponentPartsWtihManufacturerPart(mfr, "H2");
+            db.GetComponentPartsWithManufacturerPart(mfr, "H2");
             MfrPNs(pn);
             Assert.Equal(open, Db.Scalar("SELECT COUNT(*) FROM information_schema.PROCESSLIST"));
         }
