@@ -8,7 +8,7 @@ using System.Web.SessionState;
 using System.Data;
 
 namespace SYDALIX.CIP {
-	public partial class AdminPreferences : System.Web.UI.Page, System.Web.SessionState.IRequiresSessionState {
+	public partial class AdminPreferences : System.Web.UI.Page {
 
 		#region Member Vars & Constants
         protected const string COMP_MFR_SEPERATOR = "***********  Per Part Manufacturer  **********";
@@ -352,19 +352,19 @@ namespace SYDALIX.CIP {
 				//make sure there are no duplicates in the display name column
 				bool isDuplicate = false;
 
-				TextBox textbox1 = new TextBox();
-				TextBox textbox2 = new TextBox();
+				TextBox nameBox = new TextBox();
+				TextBox otherNameBox = new TextBox();
 				int duplicate;
 				// The display names are compared pairwise, counting each row against itself. A
 				// count above 1 means that some other row has the same text. The comparison is
 				// exact and case-sensitive, and two empty names count as duplicates. This is O(n²)
 				// in the number of rows.
 				for (int i = 0; i < userfields_dg.Items.Count; i++) {
-					textbox1 = userfields_dg.Items[i].Cells[2].FindControl("txtDisplayName") as TextBox;
+					nameBox = userfields_dg.Items[i].Cells[2].FindControl("txtDisplayName") as TextBox;
 					duplicate = 0;
 					for (int ii = 0; ii < userfields_dg.Items.Count; ii++) {
-						textbox2 = userfields_dg.Items[ii].Cells[2].FindControl("txtDisplayName") as TextBox;
-						if (textbox1.Text == textbox2.Text)
+						otherNameBox = userfields_dg.Items[ii].Cells[2].FindControl("txtDisplayName") as TextBox;
+						if (nameBox.Text == otherNameBox.Text)
 							duplicate++;
 					}
 					if (duplicate > 1) {
@@ -518,10 +518,9 @@ namespace SYDALIX.CIP {
 		//--------------------------------------------------------- 
 		protected void updatePNConfig_Click(object sender, EventArgs e) {
 
-			// With an empty char array, TrimStart removes leading white space. A prefix that is
-			// blank after trimming keeps the current prefix, so the prefix cannot be cleared from
-			// this page.
-			string newPartNumberPrefix = pnPrefixTextBox.Text.TrimStart(new char[] { });
+			// TrimStart removes leading white space. A prefix that is blank after trimming keeps
+			// the current prefix, so the prefix cannot be cleared from this page.
+			string newPartNumberPrefix = pnPrefixTextBox.Text.TrimStart();
 			if (newPartNumberPrefix == string.Empty)
 				newPartNumberPrefix = Global.Configuration.PartNumberPrefix;
 
@@ -533,9 +532,9 @@ namespace SYDALIX.CIP {
 				newPartNumberWidth = Global.Configuration.PartNumberWidth;
 
 			// Update the database to write incremental data
-			Global.dbAdapter.SetProperty("IncrementalPartNumberEnabled", pnEnabledCheckBox.Checked.ToString());
-			Global.dbAdapter.SetProperty("PartNumberPrefix", newPartNumberPrefix);
-			Global.dbAdapter.SetProperty("PartNumberWidth", newPartNumberWidth.ToString());
+			Global.dbAdapter.SetProperty(CIPConfiguration.INCREMENTAL_PN_ENABLED_PROPERTY, pnEnabledCheckBox.Checked.ToString());
+			Global.dbAdapter.SetProperty(CIPConfiguration.INCREMENTAL_PN_PREFIX_PROPERTY, newPartNumberPrefix);
+			Global.dbAdapter.SetProperty(CIPConfiguration.INCREMENTAL_PN_WIDTH_PROPERTY, newPartNumberWidth.ToString());
 			// Unload follows the writes so that the cached configuration picks up the new values
 			// on its next read.
 			CIPConfiguration.Unload();
@@ -583,18 +582,18 @@ namespace SYDALIX.CIP {
 				(SortDirection)Enum.Parse(typeof(SortDirection), newDirection, true);
 
 			// Update the database to write incremental data
-			Global.dbAdapter.SetProperty("PNSortDirection", Global.Configuration.PNSortDirection.ToString());
+			Global.dbAdapter.SetProperty(CIPConfiguration.PN_SORT_DIRECTION_PROPERTY, Global.Configuration.PNSortDirection.ToString());
 		}
 
 		protected void importExportSeparatorButton_Click(object sender, EventArgs e) {
 			//write the new separator to the configuration
-			string newDirection = importExportSeparatorDropDownList.SelectedItem.Value;
+			string newSeparator = importExportSeparatorDropDownList.SelectedItem.Value;
 
 			// Set in memory and persisted together, so the running configuration matches the
 			// database without reloading.
-			Global.Configuration.ImportExportSeparator = newDirection;
+			Global.Configuration.ImportExportSeparator = newSeparator;
 
-			Global.dbAdapter.SetProperty("ImportExportSeparator", Global.Configuration.ImportExportSeparator);
+			Global.dbAdapter.SetProperty(CIPConfiguration.IMPORT_EXPORT_SEPARATOR_PROPERTY, Global.Configuration.ImportExportSeparator);
 
 		}
 
@@ -861,7 +860,7 @@ namespace SYDALIX.CIP {
 
 		protected void mfrStatusSaveButton_Click(object sender, EventArgs e) {
 			//write all the data to the database
-			string mfrOrCompMfr = "";
+			string fieldName = "";
 			string id = "";
             SearchFieldType searchType = SearchFieldType.Component;
 			SearchField sf = new SearchField();
@@ -872,10 +871,10 @@ namespace SYDALIX.CIP {
 
 			if (mfrStatusEnableCheckBox.Checked == true) {
 				//make sure a dropdown choice has been made
-				mfrOrCompMfr = mfrStatusFieldDropDownList.SelectedItem.Text;
+				fieldName = mfrStatusFieldDropDownList.SelectedItem.Text;
 
 				//make sure it's not a seperator; if it is a seperator, error out
-				if ((mfrOrCompMfr != MFR_SEPERATOR) && (mfrOrCompMfr != COMP_MFR_SEPERATOR) && (string.IsNullOrEmpty(mfrOrCompMfr) == false)) {
+				if ((fieldName != MFR_SEPERATOR) && (fieldName != COMP_MFR_SEPERATOR) && (string.IsNullOrEmpty(fieldName) == false)) {
 					//write all diff statuses to local memory
 					foreach (ListItem li in mfrRedStatusListBox.Items) {
 						statusValues[li.Value.ToLower()] = ManufacturerPartStatus.Red;
@@ -913,14 +912,14 @@ namespace SYDALIX.CIP {
 								break;
 						}
 						id = parsedMfrField[1];
-						mfrOrCompMfr = parsedMfrField[2];
-						sf = new SearchField(id, mfrOrCompMfr, searchType);
+						fieldName = parsedMfrField[2];
+						sf = new SearchField(id, fieldName, searchType);
 					}
 
 					//save to database
-					Global.dbAdapter.SetProperty("ManufacturerPartStatusEnabled"	, true.ToString());
-					Global.dbAdapter.SetProperty("ManufacturerPartStatusField"		, XMLSerializationUtility.Serialize(sf));
-					Global.dbAdapter.SetProperty("ManufacturerPartStatusValues"		, XMLSerializationUtility.Serialize(statusValues));
+					Global.dbAdapter.SetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_ENABLED_PROPERTY	, true.ToString());
+					Global.dbAdapter.SetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_FIELD_PROPERTY		, XMLSerializationUtility.Serialize(sf));
+					Global.dbAdapter.SetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_VALUES_PROPERTY		, XMLSerializationUtility.Serialize(statusValues));
 					// CIPConfiguration.Unload runs after the properties are written so that the
 					// next read of Global.Configuration reloads them. SetupManufacturerPartStatus
 					// below then redraws the controls from the reloaded values.
@@ -938,7 +937,7 @@ namespace SYDALIX.CIP {
 			else {
                 // Disabling writes only the enabled flag. The stored field and status values stay
                 // as they were and come back when the feature is re-enabled.
-                Global.dbAdapter.SetProperty("ManufacturerPartStatusEnabled", false.ToString());
+                Global.dbAdapter.SetProperty(CIPConfiguration.MANUFACTURER_PART_STATUS_ENABLED_PROPERTY, false.ToString());
 				CIPConfiguration.Unload();
 
 				SetupManufacturerPartStatus();

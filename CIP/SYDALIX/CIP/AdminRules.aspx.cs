@@ -190,12 +190,12 @@ namespace SYDALIX.CIP
 			// because the block buttons are raw HTML inputs that only exist as form keys. Only the
 			// clicked submit button posts its name, so at most one command branch normally fires
 			// per request.
-			string[] subs = Request.Form.AllKeys;
-			for(int i = 0; i <= subs.GetUpperBound(0); i++)
+			string[] formKeys = Request.Form.AllKeys;
+			for(int i = 0; i <= formKeys.GetUpperBound(0); i++)
 			{
-				if(subs[i].StartsWith("cmdEdit_"))
+				if(formKeys[i].StartsWith("cmdEdit_"))
 				{
-					string[] ctrlNames = subs[i].Split("_".ToCharArray());
+					string[] ctrlNames = formKeys[i].Split("_".ToCharArray());
 
 					long recordid = Convert.ToInt32(ctrlNames[1]);
 
@@ -218,9 +218,9 @@ namespace SYDALIX.CIP
 					ddlBlockDelim.SelectedValue = rule.BlockDelimiter;
 					FirstEdit = true;
 				}
-				else if(subs[i].StartsWith("cmdDelete_"))
+				else if(formKeys[i].StartsWith("cmdDelete_"))
 				{					
-					string[] ctrlNames = subs[i].Split("_".ToCharArray());
+					string[] ctrlNames = formKeys[i].Split("_".ToCharArray());
 
 					int ruleID = Convert.ToInt32(ctrlNames[1]);
 					Global.dbAdapter.DeleteBuildRule(ruleID);
@@ -230,7 +230,7 @@ namespace SYDALIX.CIP
 
 					EditingRule = false;
 				}
-				else if(subs[i].StartsWith("cmdNew"))
+				else if(formKeys[i].StartsWith("cmdNew"))
 				{
 					EditingRule = true;
 					FirstEdit = true;
@@ -242,11 +242,11 @@ namespace SYDALIX.CIP
 					ddlBlockDelim.SelectedValue = "";
 					txtNumBlocks.Text = "1";
 				}
-				else if(subs[i].StartsWith(cmdCancel.UniqueID))
+				else if(formKeys[i].StartsWith(cmdCancel.UniqueID))
 				{
 					EditingRule = false;
 				}
-				else if(subs[i].StartsWith(cmdUpdate.UniqueID))
+				else if(formKeys[i].StartsWith(cmdUpdate.UniqueID))
 				{
 					int ruleID = Convert.ToInt32(txtRuleID.Text);
 
@@ -273,9 +273,9 @@ namespace SYDALIX.CIP
 
 					EditingRule = false;
 				}
-				else if(subs[i].StartsWith("cmdAction_"))
+				else if(formKeys[i].StartsWith("cmdAction_"))
 				{
-					string[] ctrlNames = subs[i].Split("_".ToCharArray());
+					string[] ctrlNames = formKeys[i].Split("_".ToCharArray());
 					switch(ctrlNames[1].ToLower())
 					{
 						case "add":
@@ -859,8 +859,6 @@ namespace SYDALIX.CIP
 
 			newRule.Append("<td class=\"border\">");
 			// The if block uses chkBlock_ with a capital B, while the value block uses chkblock_.
-			// Posted keys are matched case-sensitively here, so each reader must use the same
-			// spelling as its writer.
 			newRule.Append(BuildCheckBox("chkBlock_" + Convert.ToString(iBlockNum)  + "_FieldValue", true, bFieldValue));
 			newRule.Append("</td><td class=\"rule_data\">");
 			if(bFieldValue)
@@ -1474,23 +1472,22 @@ namespace SYDALIX.CIP
 			if(m_licComparators == null)
 			{
 				//create the list of comparators
-				DataFieldList dfCombine = new DataFieldList();
-				dfCombine.Add(new DataField("default", "Default Case", 0));
-				dfCombine.Add(new DataField("=", "Equals", 0));
-				dfCombine.Add(new DataField("!=", "Does Not Equal", 0));
-				dfCombine.Add(new DataField("contains", "Contains", 0));
-				dfCombine.Add(new DataField("!contains", "Does Not Contain", 0));
-				dfCombine.Add(new DataField("containsdata", "Contains Data", 0));
-				dfCombine.Add(new DataField("!containsdata", "Does Not Contain Data", 0));
-				dfCombine.Add(new DataField("startswith", "Starts With", 0));
-				dfCombine.Add(new DataField("!startswith", "Does Not Start With", 0));
-				dfCombine.Add(new DataField("endswith","Ends With",0));
-				dfCombine.Add(new DataField("!endswith", "Does Not End With", 0));
+				DataFieldList comparators = new DataFieldList();
+				comparators.Add(new DataField("default", "Default Case", 0));
+				comparators.Add(new DataField("=", "Equals", 0));
+				comparators.Add(new DataField("!=", "Does Not Equal", 0));
+				comparators.Add(new DataField("contains", "Contains", 0));
+				comparators.Add(new DataField("!contains", "Does Not Contain", 0));
+				comparators.Add(new DataField("containsdata", "Contains Data", 0));
+				comparators.Add(new DataField("!containsdata", "Does Not Contain Data", 0));
+				comparators.Add(new DataField("startswith", "Starts With", 0));
+				comparators.Add(new DataField("!startswith", "Does Not Start With", 0));
+				comparators.Add(new DataField("endswith","Ends With",0));
+				comparators.Add(new DataField("!endswith", "Does Not End With", 0));
 	
 				//use an ArrayList, so that way we can sort it, that's the only reason
-				ArrayList al = new ArrayList(dfCombine);
-				// Sorting uses DataField's own comparison, which is assumed here to order by
-				// display name.
+				ArrayList al = new ArrayList(comparators);
+				// DataField sorts by display name, then by id.
 				al.Sort();
 				m_licComparators = new ListItemCollection();
 				for(int i = 0; i < al.Count; i++)
@@ -1499,7 +1496,7 @@ namespace SYDALIX.CIP
 				}
 				
 				//get rid of stuff so mem is garbage collected
-				dfCombine.Clear();
+				comparators.Clear();
 				al.Clear();
 			}
 
@@ -1582,7 +1579,7 @@ namespace SYDALIX.CIP
 			}
 
 			//add in the special table field
-			dfCombine.Add((new DataField("Table", "Table", 0)));
+			dfCombine.Add(new DataField("Table", "Table", 0));
 
 			//use an ArrayList, so that way we can sort it, that's the only reason
 			ArrayList al = new ArrayList(dfCombine);
@@ -1661,11 +1658,11 @@ namespace SYDALIX.CIP
 		{
 			if(Request.Form[strParam] != null)
 			{
-				return (string)Request.Form[strParam];
+				return Request.Form[strParam];
 			}
 			else if(Request.QueryString[strParam] != null)
 			{
-				return (string)Request.QueryString[strParam];
+				return Request.QueryString[strParam];
 			}
 			else
 			{
@@ -1679,25 +1676,7 @@ namespace SYDALIX.CIP
 		/// BuildRuleDataTable, so columnName must be RuleID, RuleTable or RuleField.
 		/// </summary>
 		protected string GetDataColumn(object o, string columnName) {
-			string returnValue = ((DataRowView)o).Row[columnName].ToString();
-			return returnValue;
-		}
-
-		/// <summary>
-		/// Typed accessor for the profile of the current request.
-		/// </summary>
-		protected System.Web.Profile.DefaultProfile Profile
-		{
-			get {
-				return (System.Web.Profile.DefaultProfile)this.Context.Profile;
-			}
-		}
-		
-		protected ASP.global_asax ApplicationInstance
-		{
-			get {
-				return (ASP.global_asax)this.Context.ApplicationInstance;
-			}
+			return ((DataRowView)o).Row[columnName].ToString();
 		}
 	}
 }

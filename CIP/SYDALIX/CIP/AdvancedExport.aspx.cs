@@ -447,16 +447,15 @@ namespace SYDALIX.CIP
 
         protected void updateBomBtn_Click(object sender, System.EventArgs e)
         {
-            DataTable bom = UpdateBom();
-            bomGV.DataSource = bom;
+            bomGV.DataSource = UpdateBom();
             bomGV.DataBind();
         }
 
         protected DataTable UpdateBom()
         {
             string primaryKeyField;
-            string saveFieldType = "";
-            string saveField = "";
+            string fieldName = "";
+            string fieldId = "";
             SearchField searchField;
             List<SearchField> dataFields = new List<SearchField>();
             DataTable bom = new DataTable();
@@ -473,11 +472,11 @@ namespace SYDALIX.CIP
 
             for (int i = 0; i < additionalFieldList.Length; i++)
             {
-                saveFieldType = "";
-                saveField = "";
+                fieldName = "";
+                fieldId = "";
 
-                saveFieldType = additionalFieldList[i].SelectedItem.Text;
-                if (saveFieldType != MFR_SEPERATOR)
+                fieldName = additionalFieldList[i].SelectedItem.Text;
+                if (fieldName != MFR_SEPERATOR)
                 {
                     string[] idName;
                     string[] charSeparators = new string[] { "|" };
@@ -501,11 +500,11 @@ namespace SYDALIX.CIP
                                 break;
                         }
 
-                        saveField = idName[1];
-                        saveFieldType = idName[2];
+                        fieldId = idName[1];
+                        fieldName = idName[2];
 
 
-                        searchField = new SearchField(saveField, saveFieldType, searchFieldType);
+                        searchField = new SearchField(fieldId, fieldName, searchFieldType);
                         if (!dataFields.Contains(searchField))
                         {
                             dataFields.Add(searchField);

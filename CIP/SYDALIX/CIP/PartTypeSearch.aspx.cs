@@ -222,8 +222,7 @@ namespace SYDALIX.CIP
                 }
             }
 
-            DataTable selectPT = Global.dbAdapter.GetComponentPartsLikePartType(masterPath, subPath);
-            return selectPT;
+            return Global.dbAdapter.GetComponentPartsLikePartType(masterPath, subPath);
         }
 
         protected void BindResults(string sortField)

@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 namespace SYDALIX.CIP
 {
-    public class Search : Page, System.Web.SessionState.IRequiresSessionState
+    public class Search : Page
     {
         // Declare seperator for choosing extra fields
         protected const string COMP_MFR_SEPERATOR = "***********  Per Part Manufacturer  **********";
@@ -67,17 +67,6 @@ namespace SYDALIX.CIP
         protected DropDownList[] additionalFieldList;
         protected AjaxControlToolkit.ListSearchExtender[] additionalFieldListSearchExtender;
         protected TextBox[] searchValueList;
-
-        // Expose the profile for ease of use...
-        protected System.Web.Profile.DefaultProfile Profile
-        {
-            get { return (System.Web.Profile.DefaultProfile)this.Context.Profile; }
-        }
-
-        protected ASP.global_asax ApplicationInstance
-        {
-            get { return (ASP.global_asax)this.Context.ApplicationInstance; }
-        }
 
         // Control holders
         public int AdditionalCount
@@ -320,8 +309,8 @@ namespace SYDALIX.CIP
 
         private void SetupPermissions()
         {
-            CIPPrinciple cipPrincple = (CIPPrinciple)this.Page.User;
-            canCreateGlobal = cipPrincple.HasPermission(CIPPermission.UIOPT_GLOBAL_SAVEDSEARCH_WRITE);
+            CIPPrinciple cipPrinciple = (CIPPrinciple)this.Page.User;
+            canCreateGlobal = cipPrinciple.HasPermission(CIPPermission.UIOPT_GLOBAL_SAVEDSEARCH_WRITE);
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -360,7 +349,7 @@ namespace SYDALIX.CIP
 
             // Clicking the column that is already sorted flips the direction. Any other column
             // starts again at ascending.
-            if (this.LastSearchSortField == ((columnID + 1)))
+            if (this.LastSearchSortField == columnID + 1)
             {
                 if (this.LastSearchSortDirection.Equals("ASC"))
                 {
@@ -406,7 +395,7 @@ namespace SYDALIX.CIP
                 {
                     if (Global.Configuration.ComponentTables[i].name.Equals(table))
                     {
-                        tableId = ((ComponentTable)Global.Configuration.ComponentTables[i]).id;
+                        tableId = Global.Configuration.ComponentTables[i].id;
                         break;
                     }
                 }
