@@ -16,7 +16,7 @@ namespace Tests
     {
         private const string Tree = "ctl00$ContentPlaceHolder1$TreeView1";
         private const string Grid = "ctl00$ContentPlaceHolder1$dgResults";
-        private const string Password = "ctl00$ContentPlaceHolder1$ChangePasswordUser$";
+        private const string ChangePasswordControl = "ctl00$ContentPlaceHolder1$ChangePasswordUser$";
 
         private static string Suffix()
         {
@@ -155,7 +155,7 @@ namespace Tests
                 Assert.EndsWith("/Search.aspx", client.Url.AbsolutePath);
                 client.Get("PartTypeSearch.aspx");
                 client.Get("changePassword.aspx");
-                string form = Password + "ChangePasswordContainerID$";
+                string form = ChangePasswordControl + "ChangePasswordContainerID$";
                 client.Post(new Dictionary<string, string> { { form + "CurrentPassword", "wrong" }, { form + "NewPassword", "new-pass" }, { form + "ConfirmNewPassword", "new-pass" }, { form + "ChangePasswordPushButton", "Change Password" } });
                 Assert.Contains("Password incorrect or New Password invalid", client.Text);
                 client.Post(new Dictionary<string, string> { { form + "CancelPushButton", "Cancel" } });
@@ -164,7 +164,7 @@ namespace Tests
                 client.Get("changePassword.aspx");
                 client.Post(new Dictionary<string, string> { { form + "CurrentPassword", "old-pass" }, { form + "NewPassword", "new-pass" }, { form + "ConfirmNewPassword", "new-pass" }, { form + "ChangePasswordPushButton", "Change Password" } });
                 Assert.Contains("Your password has been changed", client.Text);
-                client.Post(new Dictionary<string, string> { { Password + "SuccessContainerID$ContinuePushButton", "Continue" } });
+                client.Post(new Dictionary<string, string> { { ChangePasswordControl + "SuccessContainerID$ContinuePushButton", "Continue" } });
                 Assert.EndsWith("/PartTypeSearch.aspx", client.Url.AbsolutePath);
 
                 Assert.EndsWith("/Login.aspx", SiteClient.SignIn(name, "old-pass").Url.AbsolutePath);
